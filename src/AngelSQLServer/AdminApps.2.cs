@@ -1,0 +1,83 @@
+using System;
+using AngelDB;
+using Newtonsoft.Json;
+using AngelRemote.Server;
+using System.IO;
+
+namespace AngelSQLServer
+{
+    public partial class AdminApps
+    {
+        /// <summary>
+        /// Returns indented JSON with the main settings row, the certificate's SHA-256 fingerprint,
+        /// and the tenant, client and app-client lists; an invalid token yields only an error
+        /// string.
+        /// </summary>
+        public string GetClusterConfig(string token)
+        {
+            if (ValidateToken(token).StartsWith("Error:"))
+                return "Error: Invalid token.";
+
+            // Backslashes become forward slashes so the path passed into the SCRIPT FILE command
+            // has one separator style.
+            string scriptPath = System.IO.Path.Combine(Environment.CurrentDirectory, "scripts", "GetClusterConfig.csx").Replace("\\", "/");
+            if (File.Exists(scriptPath))
+                _db.Prompt($"SCRIPT FILE {scriptPath}");
+
+            string cs = _db.Prompt("SELECT * FROM cluster_settings WHERE id = 'main'");
+            string ct = _db.Prompt("SELECT * FROM cluster_tenants");
+            string ck = _db.Prompt("SELECT * FROM cluster_clients");
+            string ca = _db.Prompt("SELECT * FROM cluster_app_clients");
+
+            // An empty, "[]" or "Error:" reply gives null settings, while the three lists below
+            // fall back to empty lists so the output always holds arrays.
+            var setObj = !string.IsNullOrWhiteSpace(cs) && !cs.StartsWith("Error:") && cs != "[]" ? JsonConvert.DeserializeObject<dynamic>(cs) : null;
+            var tenantsObj = !string.IsNullOrWhiteSpace(ct) && !ct.StartsWith("Error:") && ct != "[]" ? JsonConvert.DeserializeObject<dynamic>(ct) : new System.Collections.Generic.List<object>();
+            var clientsObj = !string.IsNullOrWhiteSpace(ck) && !ck.StartsWith("Error:") && ck != "[]" ? JsonConvert.DeserializeObject<dynamic>(ck) : new System.Collections.Generic.List<object>();
+            var appClientsObj = !string.IsNullOrWhiteSpace(ca) && !ca.StartsWith("Error:") && ca != "[]" ? JsonConvert.DeserializeObject<dynamic>(ca) : new System.Collections.Generic.List<object>();
+
+            string certInfo = "";
+            try
+            {
+                string certPath = "Certificate/server.pfx";
+                string certPass = "change-this-pfx-password";
+
+                // Both lower-case and Pascal-case column names are read; a blank value keeps the
+                // built-in path or password.
+                if (setObj != null && setObj.Count > 0)
+                {
+                    var item = setObj[0];
+                    string overridePath = item.certificatepath?.ToString() ?? item.CertificatePath?.ToString() ?? "";
+                    if (!string.IsNullOrWhiteSpace(overridePath)) certPath = overridePath;
+                    
+                    string overridePass = item.certificatepassword?.ToString() ?? item.CertificatePassword?.ToString() ?? "";
+                    if (!string.IsNullOrWhiteSpace(overridePass)) certPass = overridePass;
+                }
+
+                // A relative certificate path is resolved against the current directory.
+                if (!Path.IsPathRooted(certPath)) 
+                    certPath = Path.Combine(Environment.CurrentDirectory, certPath).Replace("\\", "/");
+
+                // Any failure loading or creating the certificate is logged and leaves the
+                // fingerprint as an empty string instead of failing the whole call.
+                var cert = CertificateFactory.LoadOrCreate(certPath, certPass);
+                certInfo = CertificateFactory.Sha256Fingerprint(cert);
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine($"[AdminApps.GetClusterConfig] Error al obtener huella del certificado: {ex}");
+            }
+
+            var result = new
+            {
+                settings = setObj != null && setObj.Count > 0 ? setObj[0] : null,
+                certificateFingerprint = certInfo,
+                tenants = tenantsObj,
+                clients = clientsObj,
+                appClients = appClientsObj
+            };
+
+            return JsonConvert.SerializeObject(result, Formatting.Indented);
+        }
+    }
+}

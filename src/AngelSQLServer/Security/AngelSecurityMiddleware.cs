@@ -1,0 +1,83 @@
+using AngelDB;
+
+namespace AngelSQLServer.Security
+{
+    public static class AngelSecurityMiddleware
+    {
+        public static IApplicationBuilder UseAngelSecurity(this IApplicationBuilder app, DB serverDb, Dictionary<string,string> parameters)
+        {
+            app.Use(async (context, next) =>
+            {
+                if (context.Request.Path.StartsWithSegments("/swagger"))
+                {
+                    context.Response.StatusCode = 404;
+                    context.Response.Redirect("/");
+                    return;
+                }
+
+                await next(); // passa al resto della pipeline
+            });
+
+            app.Use(async (context, next) =>
+            {
+                try
+                {
+                    var ip = context.Connection.RemoteIpAddress;
+                    var ipText = ip?.ToString()?.Replace("'", "''");
+
+                    if (parameters.TryGetValue("use_white_list", out var ws) && ws == "true")
+                    {
+                        var risultato = serverDb.Prompt($"SELECT id FROM whitelist WHERE id = '{ipText}'");
+
+                        if (risultato.StartsWith("Error:"))
+                        {
+                            Console.WriteLine(risultato);
+                            await next();
+                            return;
+                        }
+
+                        if (risultato != "[]")
+                        {
+                            await next();
+                            return;
+                        }
+
+                        context.Response.StatusCode = 403;
+                        await context.Response.WriteAsync("Ip not allowed");
+                        return;
+                    }
+
+                    if (parameters.TryGetValue("use_black_list", out var ws2) && ws2 == "true")
+                    {
+                        var risultato = serverDb.Prompt($"SELECT id FROM blacklist WHERE id = '{ipText}'");
+
+                        if (risultato.StartsWith("Error:"))
+                        {
+                            Console.WriteLine(risultato);
+                            await next();
+                            return;
+                        }
+
+                        if (risultato != "[]")
+                        {
+                            context.Response.StatusCode = 403;
+                            await context.Response.WriteAsync("Ip not allowed");
+                            return;
+                        }
+                    }
+
+
+
+                    await next();
+                }
+                catch
+                {
+                    // IGNORA COMPLETAMENTE QUALSIASI ERRORE
+                }
+            });
+
+            return app;
+
+        }
+    }
+}
