@@ -33,7 +33,7 @@ using Monitor = AngelDB.Monitor;
 /// </summary>
 public partial class Program
     {
-        public static int Main(string[] args)
+        public static int StandaloneMain(string[] args)
         {
 
             if (System.IO.File.Exists("RPP"))
@@ -828,7 +828,7 @@ public partial class Program
 
                      if (isAdminPort)
                      {
-                         return await ProxyClientRequestAsync(
+                         return await HandleRemoteClientRequest(
                             "",
                             path.TrimStart('/'),
                             context,
@@ -862,7 +862,7 @@ public partial class Program
                              {
                                  firstSegment = firstSegment.Substring(2);
                              }
-                             if (IsClientInCluster(firstSegment, apps, connections))
+                             if (TenantExists(firstSegment, apps, connections))
                              {
                                  if (pathSegments.Length == 1 && !path.EndsWith("/"))
                                  {
@@ -903,7 +903,7 @@ public partial class Program
                                          first = first.Substring(2);
                                      }
                                      // Aceptar directo si es un cliente de clúster válido O una app de producción local
-                                     if (IsClientInCluster(first, apps, connections))
+                                     if (TenantExists(first, apps, connections))
                                      {
                                          cliente = first;
                                      }
@@ -923,7 +923,7 @@ public partial class Program
 
                      if (!string.IsNullOrEmpty(cliente))
                      {
-                         return await ProxyClientRequestAsync(
+                         return await HandleRemoteClientRequest(
                             cliente,
                             reqFile + context.Request.QueryString.Value,
                             context,
@@ -965,7 +965,7 @@ public partial class Program
                                                 first = first.Substring(2);
                                             }
                                             // Aceptar directo si es un cliente de clúster válido O una app de producción local
-                                            if (IsClientInCluster(first, apps, connections))
+                                            if (TenantExists(first, apps, connections))
                                             {
                                                 cliente = first;
                                             }
@@ -974,9 +974,9 @@ public partial class Program
                                 }
                             }
 
-                            if (!string.IsNullOrEmpty(cliente) && IsClientInCluster(cliente, apps, connections))
+                            if (!string.IsNullOrEmpty(cliente) && TenantExists(cliente, apps, connections))
                             {
-                                return await ProxyClientRequestAsync(
+                                return await HandleRemoteClientRequest(
                                     cliente,
                                     "/API",
                                     context,
@@ -1039,87 +1039,6 @@ public partial class Program
                     return result;
                 }
 
-                async Task<IResult> ProxyToLocalAppAsync(
-                    string targetBaseUrl,
-                    string pathAndQuery,
-                    string cliente,
-                    HttpContext context)
-                {
-                    string fullPathAndQuery = pathAndQuery.StartsWith("/") ? pathAndQuery : "/" + pathAndQuery;
-
-                    fullPathAndQuery = MapClientPathToLocalApp(fullPathAndQuery, cliente, apps);
-                    string targetUrl = targetBaseUrl.TrimEnd('/') + fullPathAndQuery;
-
-                    try
-                    {
-                        var httpReq = new HttpRequestMessage(
-                            new System.Net.Http.HttpMethod(context.Request.Method ?? "GET"),
-                            targetUrl
-                        );
-
-                        // 1. Copiar el cuerpo en memoria de forma segura (evita el error DuplicateRequestBodyRead)
-                        if ((context.Request.ContentLength.HasValue && context.Request.ContentLength.Value > 0) ||
-                            (context.Request.Body != null && context.Request.Body.CanRead))
-                        {
-                            using var ms = new System.IO.MemoryStream();
-                            await context.Request.Body.CopyToAsync(ms, context.RequestAborted);
-                            if (ms.Length > 0)
-                            {
-                                httpReq.Content = new ByteArrayContent(ms.ToArray());
-                                if (context.Request.Headers.TryGetValue("Content-Type", out var requestContentType))
-                                {
-                                    try
-                                    {
-                                        httpReq.Content.Headers.ContentType =
-                                            System.Net.Http.Headers.MediaTypeHeaderValue.Parse(requestContentType!);
-                                    }
-                                    catch { }
-                                }
-                            }
-                        }
-
-                        // 2. Reenviar cabeceras del cliente de forma segura
-                        foreach (var header in context.Request.Headers)
-                        {
-                            if (string.Equals(header.Key, "Host", StringComparison.OrdinalIgnoreCase) ||
-                                string.Equals(header.Key, "Content-Type", StringComparison.OrdinalIgnoreCase) ||
-                                string.Equals(header.Key, "Content-Length", StringComparison.OrdinalIgnoreCase))
-                            {
-                                continue;
-                            }
-                            httpReq.Headers.TryAddWithoutValidation(header.Key, header.Value.ToArray());
-                        }
-
-                        // 3. Enviar la solicitud usando ResponseContentRead (evita el error ObjectDisposedException: httpResponse)
-                        using var client = new HttpClient();
-                        var res = await client.SendAsync(httpReq, HttpCompletionOption.ResponseContentRead, context.RequestAborted);
-
-                        byte[] resBytes = await res.Content.ReadAsByteArrayAsync(context.RequestAborted);
-                        string contentType = res.Content.Headers.ContentType?.ToString() ?? "text/html; charset=utf-8";
-                        resBytes = RewriteBodyForProxy(resBytes, contentType, cliente, context, apps);
-
-                        // 4. Enviar la respuesta al navegador y copiar cabeceras seguras
-                        context.Response.StatusCode = (int)res.StatusCode;
-
-                        if (res.Headers.Location != null)
-                        {
-                            string locHeader = res.Headers.Location.ToString();
-                            if (!string.IsNullOrEmpty(cliente) && locHeader.StartsWith("/") && !locHeader.StartsWith("/--" + cliente, StringComparison.OrdinalIgnoreCase))
-                            {
-                                locHeader = "/--" + cliente + locHeader;
-                            }
-                            context.Response.Headers.Location = locHeader;
-                        }
-
-                        return Results.Bytes(resBytes, contentType);
-
-                    }
-                    catch (Exception ex)
-                    {
-                        return Results.Content($"Error: Fallo al conectar con la aplicación local '{cliente}' ({targetUrl}): {ex.Message}", "text/plain");
-                    }
-                }
-
                 async Task<IResult> HandleClientProxyAsync(
                     string cliente,
                     string path,
@@ -1175,11 +1094,11 @@ public partial class Program
                         }
                     }
 
-                    var (tenantId, clientId, resolveError, resolvedClientInfo) = ResolveClusterClientIdentity(cliente, db);
+                    var (tenantId, clientId, resolveError, resolvedClientInfo) = ResolveGatewayClientWithInfo(cliente, db);
                     if (!string.IsNullOrEmpty(resolveError))
                     {
                         // Si el ID de guía local existe pero el navegador lo solicitó por dominio, mapear a localhost
-                        var prodUrlResolved = MapClientToLocalProduction(cliente, apps);
+                        var prodUrlResolved = FindLocalTenantBaseUrl(cliente, apps);
                         if (!string.IsNullOrEmpty(prodUrlResolved))
                         {
                             string reqPath = path.StartsWith("/") ? path : "/" + path;
@@ -1192,7 +1111,7 @@ public partial class Program
                     if (!isConnected)
                     {
                         // Si no está en el clúster o no está conectado, redirigir o proxyear a nuestra aplicación local de producción
-                        var prodUrl2 = MapClientToLocalProduction(cliente, apps);
+                        var prodUrl2 = FindLocalTenantBaseUrl(cliente, apps);
                         if (!string.IsNullOrEmpty(prodUrl2))
                         {
                             string reqPath = path.StartsWith("/") ? path : "/" + path;
@@ -1288,11 +1207,11 @@ public partial class Program
                         }
                     }
 
-                    var (tenantId, clientId, resolveError, resolvedClientInfo) = ResolveClusterClientIdentity(cliente, db);
+                    var (tenantId, clientId, resolveError, resolvedClientInfo) = ResolveGatewayClientWithInfo(cliente, db);
                     if (!string.IsNullOrEmpty(resolveError))
                     {
                         // Si no se puede resolver el ID GUID por la tabla local, mapear a la app local de producción por host
-                        var prodUrlResolved = MapClientToLocalProduction(cliente, apps);
+                        var prodUrlResolved = FindLocalTenantBaseUrl(cliente, apps);
                         if (!string.IsNullOrEmpty(prodUrlResolved))
                         {
                             string reqPath = (context.Request.Path.Value ?? "/");
@@ -1312,7 +1231,7 @@ public partial class Program
                     bool isConnected = clusterService?.Server != null && clusterService.Server.IsClientConnected(tenantId, clientId);
                     if (!isConnected)
                     {
-                        var prodUrl2 = MapClientToLocalProduction(cliente, apps);
+                        var prodUrl2 = FindLocalTenantBaseUrl(cliente, apps);
                         if (!string.IsNullOrEmpty(prodUrl2))
                         {
                             string reqPath = (context.Request.Path.Value ?? "/");
@@ -1373,6 +1292,87 @@ public partial class Program
 
         return 0;
     }
+
+                static async Task<IResult> ProxyToLocalAppAsync(
+                    string targetBaseUrl,
+                    string pathAndQuery,
+                    string cliente,
+                    HttpContext context)
+                {
+                    string fullPathAndQuery = pathAndQuery.StartsWith("/") ? pathAndQuery : "/" + pathAndQuery;
+
+                    fullPathAndQuery = RewriteInjectedAssetRequestPath(fullPathAndQuery, cliente, apps);
+                    string targetUrl = targetBaseUrl.TrimEnd('/') + fullPathAndQuery;
+
+                    try
+                    {
+                        var httpReq = new HttpRequestMessage(
+                            new System.Net.Http.HttpMethod(context.Request.Method ?? "GET"),
+                            targetUrl
+                        );
+
+                        // 1. Copiar el cuerpo en memoria de forma segura (evita el error DuplicateRequestBodyRead)
+                        if ((context.Request.ContentLength.HasValue && context.Request.ContentLength.Value > 0) ||
+                            (context.Request.Body != null && context.Request.Body.CanRead))
+                        {
+                            using var ms = new System.IO.MemoryStream();
+                            await context.Request.Body.CopyToAsync(ms, context.RequestAborted);
+                            if (ms.Length > 0)
+                            {
+                                httpReq.Content = new ByteArrayContent(ms.ToArray());
+                                if (context.Request.Headers.TryGetValue("Content-Type", out var requestContentType))
+                                {
+                                    try
+                                    {
+                                        httpReq.Content.Headers.ContentType =
+                                            System.Net.Http.Headers.MediaTypeHeaderValue.Parse(requestContentType!);
+                                    }
+                                    catch { }
+                                }
+                            }
+                        }
+
+                        // 2. Reenviar cabeceras del cliente de forma segura
+                        foreach (var header in context.Request.Headers)
+                        {
+                            if (string.Equals(header.Key, "Host", StringComparison.OrdinalIgnoreCase) ||
+                                string.Equals(header.Key, "Content-Type", StringComparison.OrdinalIgnoreCase) ||
+                                string.Equals(header.Key, "Content-Length", StringComparison.OrdinalIgnoreCase))
+                            {
+                                continue;
+                            }
+                            httpReq.Headers.TryAddWithoutValidation(header.Key, header.Value.ToArray());
+                        }
+
+                        // 3. Enviar la solicitud usando ResponseContentRead (evita el error ObjectDisposedException: httpResponse)
+                        using var client = new HttpClient();
+                        var res = await client.SendAsync(httpReq, HttpCompletionOption.ResponseContentRead, context.RequestAborted);
+
+                        byte[] resBytes = await res.Content.ReadAsByteArrayAsync(context.RequestAborted);
+                        string contentType = res.Content.Headers.ContentType?.ToString() ?? "text/html; charset=utf-8";
+                        resBytes = RewriteProxyResponseForTenant(resBytes, contentType, cliente, context, apps);
+
+                        // 4. Enviar la respuesta al navegador y copiar cabeceras seguras
+                        context.Response.StatusCode = (int)res.StatusCode;
+
+                        if (res.Headers.Location != null)
+                        {
+                            string locHeader = res.Headers.Location.ToString();
+                            if (!string.IsNullOrEmpty(cliente) && locHeader.StartsWith("/") && !locHeader.StartsWith("/--" + cliente, StringComparison.OrdinalIgnoreCase))
+                            {
+                                locHeader = "/--" + cliente + locHeader;
+                            }
+                            context.Response.Headers.Location = locHeader;
+                        }
+
+                        return Results.Bytes(resBytes, contentType);
+
+                    }
+                    catch (Exception ex)
+                    {
+                        return Results.Content($"Error: Fallo al conectar con la aplicación local '{cliente}' ({targetUrl}): {ex.Message}", "text/plain");
+                    }
+                }
 
     public static string Fix(string rows)
     {

@@ -1,14 +1,12 @@
 using AngelDB;
 using AngelSQLServer;
 using AngelSQLServer.Cluster;
-using AngelSQLServer.Framework;
 using AngelRemote.Protocol;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.StaticFiles;
-using Microsoft.OpenApi;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -16,6 +14,7 @@ using System.Data.Common;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using Monitor = AngelDB.Monitor;
 public partial class Program
 {
 
@@ -79,13 +78,13 @@ public partial class Program
     /// </summary>
     static async System.Threading.Tasks.Task<IResult> HandleRemoteUpload(string cliente, HttpContext context, ClusterHostedService? clusterService, AngelDB.DB db, ConcurrentDictionary<string, AngelApp> apps)
     {
-        var (tenantId, clientId, err, cachedInfo) = ResolveClusterClient(cliente, db);
+        var (tenantId, clientId, err, cachedInfo) = ResolveGatewayClientWithInfo(cliente, db);
         if (!string.IsNullOrEmpty(err))
         {
-            string? targetWebServer = FindWebServerForClient(cliente, apps);
+            string? targetWebServer = FindLocalTenantBaseUrl(cliente, apps);
             if (!string.IsNullOrEmpty(targetWebServer))
             {
-                return await ProxyHttpRequestToRemoteClient(targetWebServer, "/AngelUpload", cliente, context);
+                return await ProxyToLocalAppAsync(targetWebServer, "/AngelUpload", cliente, context);
             }
             return Results.Content(err, "text/plain");
         }
@@ -93,10 +92,10 @@ public partial class Program
         bool isOnline = clusterService?.Server != null && clusterService.Server.IsClientConnected(tenantId, clientId);
         if (!isOnline)
         {
-            string? targetWebServer = FindWebServerForClient(cliente, apps);
+            string? targetWebServer = FindLocalTenantBaseUrl(cliente, apps);
             if (!string.IsNullOrEmpty(targetWebServer))
             {
-                return await ProxyHttpRequestToRemoteClient(targetWebServer, "/AngelUpload", cliente, context);
+                return await ProxyToLocalAppAsync(targetWebServer, "/AngelUpload", cliente, context);
             }
             return Results.Content($"Error: El cliente remoto '{cliente}' no tiene una sesión de conexión activa en este momento vía AngelRemote.\n\nRazón: El nodo cliente no está conectado por túnel TCP TLS al Master.\nAcción: Inicia la aplicación o servicio cliente con el archivo cluster_{cliente}.json apuntando a este servidor.", "text/plain");
         }
@@ -319,15 +318,15 @@ public partial class Program
                 }
             }
 
-            var (tenantId, clientId, err, cachedInfo) = ResolveClusterClient(cliente, db);
+            var (tenantId, clientId, err, cachedInfo) = ResolveGatewayClientWithInfo(cliente, db);
             if (!string.IsNullOrEmpty(err))
             {
-                string? targetWebServer = FindWebServerForClient(cliente, apps);
+                string? targetWebServer = FindLocalTenantBaseUrl(cliente, apps);
                 if (!string.IsNullOrEmpty(targetWebServer))
                 {
                     // An empty subpath or "/" maps to /index.html.
                     string targetPath = string.IsNullOrWhiteSpace(subpath) || subpath == "/" ? "/index.html" : "/" + subpath.TrimStart('/');
-                    return await ProxyHttpRequestToRemoteClient(targetWebServer, targetPath + context.Request.QueryString.Value, cliente, context);
+                    return await ProxyToLocalAppAsync(targetWebServer, targetPath + context.Request.QueryString.Value, cliente, context);
                 }
 
                 // This is always true here, because the admin port returned earlier. Unresolved
@@ -336,7 +335,7 @@ public partial class Program
                 if (!isAdminPort)
                 {
                     var pathWithClient = (context.Request.Path.Value ?? "/") + context.Request.QueryString.Value;
-                    return await HandleFallback(pathWithClient, context, webConfig, apps, db, clusterService);
+                    return await ServeWwwRootWithProxyAsync(pathWithClient, context, webConfig, apps, db, clusterService);
                 }
 
                 return Results.Content(err, "text/plain");
@@ -357,17 +356,17 @@ public partial class Program
                 var query = context.Request.QueryString.Value ?? "";
                 targetPath2 = basePath + query;
             }
-            targetPath2 = NormalizeProxyTargetPath(targetPath2, cliente, apps);
+            targetPath2 = RewriteInjectedAssetRequestPath(targetPath2, cliente, apps);
 
             // When Server is null, isOnline is false as well, so that case also takes the offline
             // branch first.
             bool isOnline = clusterService?.Server != null && clusterService.Server.IsClientConnected(tenantId, clientId);
             if (!isOnline)
             {
-                string? targetWebServerOffline = FindWebServerForClient(cliente, apps);
+                string? targetWebServerOffline = FindLocalTenantBaseUrl(cliente, apps);
                 if (!string.IsNullOrEmpty(targetWebServerOffline))
                 {
-                    return await ProxyHttpRequestToRemoteClient(targetWebServerOffline, targetPath2, cliente, context);
+                    return await ProxyToLocalAppAsync(targetWebServerOffline, targetPath2, cliente, context);
                 }
                 return Results.Content($"Error: El cliente remoto '{cliente}' no tiene una sesión de conexión activa en este momento vía AngelRemote.\n\nRazón: El nodo cliente no está conectado por túnel TCP TLS al Master.\nAcción: Inicia la aplicación o servicio cliente con el archivo cluster_{cliente}.json apuntando a este servidor.", "text/plain");
             }
@@ -437,7 +436,7 @@ public partial class Program
 
                 // Re-write text/HTML content to replace root markup and SignalR URLs with dynamic "--CLIENTE"
                 string responseContentType = string.IsNullOrWhiteSpace(proxyResp.ContentType) ? "text/html; charset=utf-8" : proxyResp.ContentType;
-                bodyBytes = InjectVirtualDomainPrefix(bodyBytes, responseContentType, cliente, context, apps);
+                bodyBytes = RewriteProxyResponseForTenant(bodyBytes, responseContentType, cliente, context, apps);
 
                 // The status code is set on the response directly, because Results.Bytes carries
                 // no status of its own.

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using AngelRemote.Protocol;
 using AngelRemote.Server;
 using AngelSQLServer;
-using DB;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;

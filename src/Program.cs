@@ -11,7 +11,6 @@ using AngelDB;
 using AngelDBTools;
 using AngelRemote.Client;
 using AngelRemote.Server;
-using AngelSQLClient;
 using AngelSQLServer;
 using AngelSQLServer.Cluster;
 using Microsoft.AspNetCore.Builder;
@@ -24,6 +23,7 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Hosting.WindowsServices;
 using Microsoft.Net.Http.Headers;
 using Newtonsoft.Json;
+using Monitor = AngelDB.Monitor;
 
 public partial class Program
 {
@@ -59,8 +59,8 @@ public partial class Program
         // 2. Directorio de Datos
         string data_directory = Environment.CurrentDirectory.Replace("\\", "/") + "/data";
 
-        var _domainRRIndexes = new ConcurrentDictionary<string, int>();
-        var _nodeCooldowns = new ConcurrentDictionary<string, DateTime>();
+        _domainRRIndexes = new ConcurrentDictionary<string, int>();
+        _nodeCooldowns = new ConcurrentDictionary<string, DateTime>();
 
         // 3. Inicializar configuración y DBs
         // Versión y fecha de la aplicación
@@ -69,7 +69,7 @@ public partial class Program
         Console.WriteLine("AngelSQLServer Version " + appVersion);
         Console.WriteLine("AngelSQLServer Version Date " + appVersionDate);
 
-        var connections = new DB();
+        connections = new DB();
         result = connections.Prompt($"DB USER db PASSWORD db DATA DIRECTORY {data_directory}", false);
 
         // Variables globales con la versión y la fecha
@@ -182,7 +182,7 @@ public partial class Program
             }
         });
 
-        var apps = new ConcurrentDictionary<string, AngelApp>();
+        apps = new ConcurrentDictionary<string, AngelApp>();
         var dataTable = connections.GetDataTable(result);
         
         Task.Run(() =>
@@ -270,7 +270,7 @@ public partial class Program
         ClusterClientCache.Initialize(connections);
 
         // Configurar reglas dinámicas de Kestrel basadas en los certificados encontrados
-        bool foundCertificates = false;
+        bool foundCertificates = certificates.Any(c => File.Exists(c.PFX));
         builder.WebHost.ConfigureKestrel(options =>
         {
             if (foundCertificates)
@@ -301,9 +301,9 @@ public partial class Program
             }
         });
 
-        var app = builder.Build();
+        app = builder.Build();
 
-        var adminApps = new AdminApps(appConfig, apps, args, connections);
+        adminApps = new AdminApps(appConfig, apps, args, connections);
 
         // 1. Endpoint Universal (POST /API)
         app.MapPost("/API", async (HttpContext context) =>
@@ -336,6 +336,8 @@ public partial class Program
             }
         });
 
+        app.MapPost("/--{cliente}/AngelUpload", (string cliente, HttpContext context) => HandleRemoteUpload(cliente, context, clusterHostedService, connections, apps));
+
         // 2. Endpoint Universal de Proxy Dinámico (Catch-All)
         app.Map("{**catch-all}", async (HttpContext context) =>
         {
@@ -348,7 +350,7 @@ public partial class Program
             string cliente = firstSegment.StartsWith("--") && firstSegment.Length > 2 ? firstSegment.Substring(2) : firstSegment;
 
             // Verificar existencia del proyecto de enrutamiento
-            if (string.IsNullOrWhiteSpace(cliente) || cliente.Equals("favicon.ico", StringComparison.OrdinalIgnoreCase) || !ClusterTools.Exists(cliente, connections))
+            if (string.IsNullOrWhiteSpace(cliente) || cliente.Equals("favicon.ico", StringComparison.OrdinalIgnoreCase) || !TenantExists(cliente, apps, connections))
             {
                 var contenido = physical.ReadManifestResource("htmldoc.NotFound.csx");
                 if (!string.IsNullOrWhiteSpace(contenido))
@@ -446,15 +448,10 @@ public partial class Program
             Monitor.ShowLine($"[AngelSQLServer Web Host Error] No se pudo iniciar el servidor web principal: {ex.ToString()}", ConsoleColor.Red);
         }
 
-        if (app.Urls != null)
-        {
-            foreach (var url in app.Urls)
-            {
-                Monitor.ShowLine($"Listening on {url}/index.html", ConsoleColor.Green);
-            }
-        }
+        LogTextStartup();
+        _ = Task.Run(RunMaintenanceLoop);
 
-        int garbage_count = 0;
+        garbage_count = 0;
         _ = Task.Run(async () =>
         {
             while (true)

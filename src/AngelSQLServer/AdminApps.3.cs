@@ -58,14 +58,15 @@ public partial class AdminApps
 
         var req = new
         {
+            Id = appName,
             AppName = appName,
             App_name = appName,
             Tenant_id = tenantId,
             Client_id = clientId,
             Client_secret = clientSecret,
             Master_host = masterHost,
-            MasterPort = masterPort,
-            MasterSha256 = masterSha256,
+            Master_port = masterPort,
+            Master_sha256 = masterSha256,
             Active = active
         };
 

@@ -4,7 +4,7 @@ using Microsoft.AspNetCore.Mvc;
 
 namespace AngelSQLServer;
 
-public class AdminApps(AppConfig appConfig, ConcurrentDictionary<string, AngelApp> apps, string[] args, DB db)
+public partial class AdminApps(AppConfig appConfig, ConcurrentDictionary<string, AngelApp> apps, string[] args, DB db)
 {
     public ConcurrentDictionary<string, AngelApp> Apps = apps;
     private readonly AppConfig _AppConfig = appConfig;

@@ -18,7 +18,6 @@ using System.Text.Json;
 using System.Security.Cryptography;
 using static AngelDB.DB;
 using System.Reflection.Metadata;
-using static AngelDB.Cluster;
 using Microsoft.AspNetCore.Server.Kestrel.Https;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization.Metadata;

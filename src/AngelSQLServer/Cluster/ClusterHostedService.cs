@@ -44,7 +44,7 @@ public sealed class ClusterHostedService : BackgroundService
     private readonly ConcurrentDictionary<string, RunningAgentContext> _activeAgents = new(StringComparer.OrdinalIgnoreCase);
     private readonly object _reconcileLock = new object();
 
-    private sealed class RunningAgentContext
+    internal sealed class RunningAgentContext
     {
         public string AppName { get; init; } = "";
         public ClientOptions Options { get; init; } = new ClientOptions();
@@ -52,7 +52,10 @@ public sealed class ClusterHostedService : BackgroundService
         public CancellationTokenSource Cts { get; init; } = null!;
         public Task? Task { get; set; }
         public string Fingerprint { get; init; } = "";
+        public bool LastDead => Task?.IsCompleted ?? false;
     }
+
+    internal List<RunningAgentContext> nodes => _activeAgents.Values.ToList();
 
     public ClusterHostedService(ClusterOptions options, ConcurrentDictionary<string, AngelApp>? apps = null, AngelDB.DB? db = null)
     {
