@@ -40,7 +40,7 @@ public partial class AdminApps
         string masterHost = message.MasterHost?.ToString()?.Trim() ?? message.Master_host?.ToString()?.Trim() ?? "";
         int masterPort = 7443;
         // A missing, non-numeric, zero or negative port leaves the default of 7443.
-        if (int.TryParse(message.MasterPort?.ToString() ?? message.Master_port?.ToString(), out int parsedPort) && parsedPort > 0)
+        if (int.TryParse((string?)(message.MasterPort?.ToString() ?? message.Master_port?.ToString()), out int parsedPort) && parsedPort > 0)
         {
             masterPort = parsedPort;
         }
@@ -49,7 +49,7 @@ public partial class AdminApps
         int active = 1;
         // Active defaults to 1 when it is absent or not an integer. Any other integer is stored as
         // given.
-        if (int.TryParse(message.Active?.ToString(), out int parsedActive)) active = parsedActive;
+        if (int.TryParse((string?)message.Active?.ToString(), out int parsedActive)) active = parsedActive;
 
         if (string.IsNullOrWhiteSpace(appName)) return "Error: El nombre de la aplicación (AppName) es requerido.";
         if (string.IsNullOrWhiteSpace(tenantId)) return "Error: El ID de Tenant es requerido.";

@@ -34,7 +34,7 @@ namespace AngelSQLServer
             int parsedActive = 0;
             // A missing or non-numeric Active keeps the default of 1. Any parsed integer is stored
             // as-is, not limited to 0 or 1.
-            if (int.TryParse(message.Active?.ToString(), out parsedActive)) active = parsedActive;
+            if (int.TryParse((string?)message.Active?.ToString(), out parsedActive)) active = parsedActive;
 
             if (string.IsNullOrWhiteSpace(tenant))
                 return "Error: El ID de Tenant es requerido.";
