@@ -6,7 +6,7 @@ static class Wait
     /// <summary>Polls the condition for up to the given seconds.</summary>
     public static async Task<bool> UntilAsync(Func<bool> condition, int seconds = 15)
     {
-        for (var end = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < end; await Task.Delay(100))
+        for (var end = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < end; await Task.Delay(250))
             if (condition()) return true;
         return condition();
     }
