@@ -76,7 +76,7 @@ public partial class Program
     /// be resolved or isn't connected, it tries the app's web server over HTTP first, and only then
     /// returns an error text.
     /// </summary>
-    static async System.Threading.Tasks.Task<IResult> HandleRemoteUpload(string cliente, HttpContext context, ClusterHostedService? clusterService, AngelDB.DB db, ConcurrentDictionary<string, AngelApp> apps)
+    internal static async System.Threading.Tasks.Task<IResult> HandleRemoteUpload(string cliente, HttpContext context, ClusterHostedService? clusterService, AngelDB.DB db, ConcurrentDictionary<string, AngelApp> apps)
     {
         var (tenantId, clientId, err, cachedInfo) = ResolveGatewayClientWithInfo(cliente, db);
         if (!string.IsNullOrEmpty(err))

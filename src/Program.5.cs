@@ -100,7 +100,7 @@ public partial class Program
     /// app over HTTP, else by its cluster client over the tunnel; Success is false when nothing
     /// could answer. With fromContent, the given content as an HTML page.
     /// </summary>
-    static ProxyResponse ResolveRemoteResource(HttpContext context, bool fromContent, string? cliente, string? path, string? content)
+    internal static ProxyResponse ResolveRemoteResource(HttpContext context, bool fromContent, string? cliente, string? path, string? content)
     {
         if (fromContent)
             return new ProxyResponse { Success = true, StatusCode = StatusCodes.Status200OK, Headers = { ["Content-Type"] = "text/html; charset=utf-8" }, Data = Encoding.UTF8.GetBytes(content ?? "") };

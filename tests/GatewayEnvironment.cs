@@ -14,21 +14,29 @@ sealed class GatewayEnvironment : IDisposable
     public static readonly string RepoRoot = FindRepoRoot();
     private readonly string _previousDirectory = Environment.CurrentDirectory;
     public readonly string Folder = TestFolder.Create();
-    public readonly DB Db = new();
+    public readonly DB Db;
 
     public GatewayEnvironment()
     {
         CopyFolder(RepoRoot + "/src/scripts", Folder + "/scripts");
         CopyFolder(RepoRoot + "/src/dev", Folder + "/dev");
         Environment.CurrentDirectory = Folder;
-        foreach (var command in new[] { $"DB USER db PASSWORD db DATA DIRECTORY {Folder}/data", "CREATE ACCOUNT connections SUPERUSER main PASSWORD db", "USE ACCOUNT connections",
-                     "CREATE DATABASE main", "USE DATABASE main", "CREATE TABLE connections FIELD LIST directory, main", $"SCRIPT FILE {Folder}/scripts/DefineDatabase.csx" })
-            if (Db.Prompt(command, true).StartsWith("Error:")) throw new InvalidOperationException(command);
-        Db.CreateMessageTable();
+        Db = OpenDb(Folder);
         Db.Prompt("VAR ANGELSQLSERVER_VERSION = '1.0.1'");
         Program.connections = Db;
         Program.apps = new ConcurrentDictionary<string, AngelApp>();
         Program.adminApps = new AdminApps(new AppConfig { User = "admin", Password = "pw" }, Program.apps, [], Db);
+    }
+
+    /// <summary>A connections DB in folder/data with the tables that DefineDatabase.csx of src/scripts defines.</summary>
+    public static DB OpenDb(string folder)
+    {
+        var db = new DB();
+        foreach (var command in new[] { $"DB USER db PASSWORD db DATA DIRECTORY {folder}/data", "CREATE ACCOUNT connections SUPERUSER main PASSWORD db", "USE ACCOUNT connections",
+                     "CREATE DATABASE main", "USE DATABASE main", "CREATE TABLE connections FIELD LIST directory, main", $"SCRIPT FILE {RepoRoot}/src/scripts/DefineDatabase.csx" })
+            if (db.Prompt(command, true).StartsWith("Error:")) throw new InvalidOperationException(command);
+        db.CreateMessageTable();
+        return db;
     }
 
     /// <summary>POST /API with this body, as Main hands it to HandleGatewayCommand.</summary>
