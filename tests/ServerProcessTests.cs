@@ -82,6 +82,29 @@ public class ServerProcessTests
     }
 
     [Fact]
+    public async Task Gateway_ProxiesToTheMainAppWithItsLinksRewritten_AndAnswersUnknownClientsWithTheNotFoundPage()
+    {
+        int port = Wait.FreePort();
+        using var server = new ServerProcess(folder =>
+        {
+            File.WriteAllText(folder + "/dev/wwwroot/index.html", "<html><body><a href=\"/about.html\">a</a><img src=\"img/logo.png\"></body></html>");
+            return $"{{\"HttpsPort\": {port}, \"Certificates\": []}}";
+        });
+        using var http = new HttpClient();
+        await server.PostUntilAnswered(http, $"http://127.0.0.1:{port}/API", "INFO");
+
+        string page = "";
+        Assert.True(await Wait.UntilAsync(() => (page = http.GetStringAsync($"http://127.0.0.1:{port}/--AngelSQLServer/").ContinueWith(t => t.IsCompletedSuccessfully ? t.Result : "").GetAwaiter().GetResult()).Contains("<html>")));
+        Assert.Contains("href=\"/--AngelSQLServer/about.html\"", page);
+        Assert.Contains("src=\"/--AngelSQLServer/img/logo.png\"", page);
+        Assert.Contains("/--AngelSQLServer/about.html", await http.GetStringAsync($"http://127.0.0.1:{port}/AngelSQLServer/index.html"));
+
+        var missing = await http.GetAsync($"http://127.0.0.1:{port}/--nobody/page");
+        Assert.Equal(System.Net.HttpStatusCode.NotFound, missing.StatusCode);
+        Assert.Contains("404 - Not Found", await missing.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
     public async Task Server_AnswersHttpsWithTheCertificateOfGetCertificates()
     {
         int port = Wait.FreePort();
