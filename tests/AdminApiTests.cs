@@ -140,4 +140,31 @@ public class AdminApiTests
             await app.StopAsync();
         }
     }
+
+    [Fact]
+    public async Task AppMaintenanceScripts_RunThroughTheAppsDb_AndAnswerOkWithoutAScript()
+    {
+        string folder = TestFolder.Create();
+        Directory.CreateDirectory(folder + "/config");
+        File.WriteAllText(folder + "/config/settings.json", "{\"urls\": \"http://127.0.0.1:0\"}");
+        File.WriteAllText(folder + "/config/RunWorker.csx", "return db.Prompt(\"VAR db_public_url\").StartsWith(\"http\") ? \"worked\" : \"Error: no url\";");
+        File.WriteAllText(folder + "/config/RemoveExpiredKeys.csx", "return missingName;");
+        var app = new AngelApp("maintained", folder);
+        await app.StartApplication();
+        try
+        {
+            Assert.Equal("worked", app.RunWorker());
+            Assert.StartsWith("Error:", app.RemoveExpiredKeys());
+            Assert.Equal("Ok.", app.RemoveAvandonedConnections());
+        }
+        finally
+        {
+            await app.StopAsync();
+        }
+
+        var broken = new AngelApp("broken", TestFolder.Create());
+        await broken.StartApplication();
+        Assert.False(broken.IsRunning);
+        Assert.StartsWith("Error:", broken.Last_error);
+    }
 }
