@@ -233,7 +233,7 @@ namespace AngelRemote.Server
                 {
                     Console.WriteLine($"[AngelRemote Server] {ex.Message}");
                 }
-                catch (OperationCanceledException) { }
+                catch (Exception) { }
                 finally
                 {
                     if (session != null)
@@ -298,7 +298,7 @@ namespace AngelRemote.Client
                 {
                     Console.WriteLine($"[AngelRemote Agent] {options.Host}:{options.Port}: {ex.Message}");
                 }
-                catch (OperationCanceledException) { }
+                catch (Exception) { }
                 try { await Task.Delay(1000, ct); } catch (OperationCanceledException) { }
             }
         }

@@ -45,14 +45,6 @@ public class ClusterGatewayTests
         return context;
     }
 
-    private static async Task<string> Execute(IResult result, HttpContext context)
-    {
-        context.Response.Body = new MemoryStream();
-        await result.ExecuteAsync(context);
-        context.Response.Body.Position = 0;
-        return await new StreamReader(context.Response.Body).ReadToEndAsync();
-    }
-
     [Fact]
     public async Task ResolveRemoteResource_PassesAPostBodyToALocalApp_AndFailsForAnUnknownClient()
     {
@@ -109,10 +101,10 @@ public class ClusterGatewayTests
 
             var form = new MultipartFormDataContent { { new StringContent("{\"folder\":\"docs\"}"), "jSonString" }, { new ByteArrayContent(new byte[1234]), "file", "report.pdf" } };
             var upload = Request("POST", "/--pos/AngelUpload", body: await form.ReadAsByteArrayAsync(), contentType: form.Headers.ContentType!.ToString());
-            Assert.Equal("{\"folder\":\"docs\"} report.pdf 1234", await Execute(await Program.HandleRemoteUpload("pos", upload, master, env.Db, Program.apps), upload));
+            Assert.Equal("{\"folder\":\"docs\"} report.pdf 1234", await GatewayEnvironment.Execute(await Program.HandleRemoteUpload("pos", upload, master, env.Db, Program.apps), upload));
 
             var refused = Request("POST", "/--closed/AngelUpload");
-            Assert.Contains("se encuentra desactivado", await Execute(await Program.HandleRemoteUpload("closed", refused, master, env.Db, Program.apps), refused));
+            Assert.Contains("se encuentra desactivado", await GatewayEnvironment.Execute(await Program.HandleRemoteUpload("closed", refused, master, env.Db, Program.apps), refused));
         }
         finally
         {

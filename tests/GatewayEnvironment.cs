@@ -44,11 +44,16 @@ sealed class GatewayEnvironment : IDisposable
     {
         var parts = body.Split(new[] { '\n', ' ' }, StringSplitOptions.RemoveEmptyEntries);
         var context = new DefaultHttpContext { RequestServices = new ServiceCollection().AddLogging().BuildServiceProvider() };
-        var result = await Program.HandleGatewayCommand(context, parts.Length > 0 ? parts[0].ToUpper() : "", parts.Length > 1 ? parts[1].ToUpper() : "", body, Db, Program.apps, fmt);
+        return await Execute(await Program.HandleGatewayCommand(context, parts.Length > 0 ? parts[0].ToUpper() : "", parts.Length > 1 ? parts[1].ToUpper() : "", body, Db, Program.apps, fmt), context);
+    }
+
+    /// <summary>The body that the result writes into the response of the context.</summary>
+    public static async Task<string> Execute(IResult result, HttpContext context)
+    {
         context.Response.Body = new MemoryStream();
         await result.ExecuteAsync(context);
         context.Response.Body.Position = 0;
-        return new StreamReader(context.Response.Body).ReadToEnd();
+        return await new StreamReader(context.Response.Body).ReadToEndAsync();
     }
 
     public Task<string> Api(string api, object message) => Api(new JObject { ["API"] = api, ["Message"] = JObject.FromObject(message) }.ToString());
