@@ -69,6 +69,7 @@ public class ServerProcessTests
         string token = await server.PostUntilAnswered(http, api, "{\"API\":\"GetToken\",\"Message\":{\"User\":\"admin\",\"Password\":\"admin\"}}");
         Assert.True(Guid.TryParse(token, out _), token);
         Assert.True(File.Exists(server.Folder + "/webdb3.webmi"));
+        Assert.StartsWith("Error:", new AngelDB.DB().Prompt($"DB USER db PASSWORD db DATA DIRECTORY {server.Folder}/data"));
 
         string byTimestamp(long timestamp) => $"{{\"API\":\"GetMessagesByTimestamp\",\"Message\":{{\"Token\":\"{token}\",\"timestamp\":\"{timestamp}\"}}}}";
         Assert.True(await Wait.UntilAsync(() => JArray.Parse(server.PostUntilAnswered(http, api, byTimestamp(0)).GetAwaiter().GetResult())
