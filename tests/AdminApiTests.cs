@@ -1,8 +1,10 @@
 using System.IO.Compression;
 using System.Net;
 using AngelSQLServer;
+using AngelSQLServer.Security;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -63,6 +65,8 @@ public class AdminApiTests
         Assert.Equal("installed page", await Http.GetStringAsync(shop.local_urls![0] + "/about.html"));
 
         Assert.Equal("Ok.", await env.Api("StopApplicationAsync", new { AppId = "webshop", Token = token }));
+        File.WriteAllText(shop.App_directory + "/config/settings.json", "{");
+        Assert.StartsWith("Error:", await env.Api("StartApplicationAsync", new { AppId = "webshop", Token = token }));
         Assert.Equal("Ok.", await env.Api("RemoveApp", new { AppId = "webshop", Token = token }));
         Assert.Empty(Program.apps);
         Assert.Equal("[]", env.Db.Prompt("SELECT * FROM connections WHERE id = 'webshop'"));
@@ -117,7 +121,7 @@ public class AdminApiTests
     }
 
     [Fact]
-    public async Task AppWithBlackList_RefusesAListedAddress()
+    public async Task AppWithBlackOrWhiteList_RefusesAnAddressNotAllowed_AndLetsEndpointFaultsThrough()
     {
         string folder = TestFolder.Create();
         Directory.CreateDirectory(folder + "/config");
@@ -134,11 +138,24 @@ public class AdminApiTests
             app.server_db.UpsertInto("blacklist", new { id = "127.0.0.1" });
             var response = await Http.GetAsync(app.local_urls[0] + "/");
             Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
+
+            await app.StopAsync();
+            File.WriteAllText(folder + "/config/settings.json", "{\"urls\": \"http://127.0.0.1:0\", \"use_white_list\": \"true\", \"request_timeout\": \"ten\"}");
+            await app.StartApplication();
+            Assert.True(app.IsRunning, app.Last_error);
+            Assert.Equal(HttpStatusCode.Forbidden, (await Http.GetAsync(app.local_urls[0] + "/")).StatusCode);
+            app.server_db.UpsertInto("whitelist", new { id = "127.0.0.1" });
+            Assert.Equal("hello", await Http.GetStringAsync(app.local_urls[0] + "/"));
         }
         finally
         {
             await app.StopAsync();
         }
+
+        var pipeline = new ApplicationBuilder(new ServiceCollection().BuildServiceProvider());
+        pipeline.UseAngelSecurity(app.server_db, new Dictionary<string, string>());
+        pipeline.Run(_ => throw new InvalidOperationException("endpoint fault"));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => pipeline.Build()(new DefaultHttpContext()));
     }
 
     [Fact]

@@ -22,6 +22,7 @@ public class ClusterRulesTests
             new { id = active.ToString(), tenant_id = tenant.ToString(), name = "Store1", secret = "s1", active = 1 },
             new { id = inactive.ToString(), tenant_id = tenant.ToString(), name = "Store2", secret = "s2", active = 0 }
         });
+        env.Db.UpsertInto("cluster_clients", new { id = Guid.NewGuid().ToString(), tenant_id = tenant.ToString(), name = "Store3", secret = "s4", active = "False" });
         ClusterClientCache.Reload(env.Db);
 
         Assert.True(ClusterClientCache.TryResolve("store1", out var byName, out _));
@@ -29,6 +30,7 @@ public class ClusterRulesTests
         Assert.Same(byName, byId);
         Assert.False(ClusterClientCache.TryResolve("Store2", out _, out var error));
         Assert.Contains("desactivado", error);
+        Assert.False(ClusterClientCache.TryResolve("Store3", out _, out _));
         Assert.False(ClusterClientCache.TryResolve("unknown", out _, out error));
         Assert.Null(error);
 
@@ -40,6 +42,9 @@ public class ClusterRulesTests
         env.Db.UpsertInto("cluster_app_clients", new { id = "pos", app_name = "pos", tenant_id = tenant.ToString(), client_id = late.ToString(), client_secret = "s3" });
         Assert.False(ClusterClientCache.TryResolve("pos", out _, out _));
         Assert.Equal(late, Program.ResolveGatewayClientWithInfo("POS", env.Db).client_id);
+        var appRowId = Guid.NewGuid().ToString();
+        env.Db.UpsertInto("cluster_app_clients", new { id = appRowId, app_name = "kiosk", tenant_id = tenant.ToString(), client_id = late.ToString(), client_secret = "s5" });
+        Assert.Equal(late, Program.ResolveGatewayClientWithInfo(appRowId, env.Db).client_id);
         Assert.Equal("Error: El cliente 'ghost' no se encuentra registrado en el Master. Verifique el nombre o ID en la configuración del clúster.", Program.ResolveGatewayClientWithInfo("ghost", env.Db).error);
     }
 

@@ -110,7 +110,7 @@ public partial class AdminApps(AppConfig appConfig, ConcurrentDictionary<string,
         await App.StartApplication();
 
         angelApp.IsRunning = true;
-        return "Ok.";
+        return App.IsRunning ? "Ok." : App.Last_error;
     }
 
     public async Task<string> StopApplicationAsync(string appId, string token)
@@ -216,10 +216,9 @@ public partial class AdminApps(AppConfig appConfig, ConcurrentDictionary<string,
         if (string.IsNullOrWhiteSpace(targetDirectory) || !Directory.Exists(targetDirectory))
             return $"Error: App directory '{targetDirectory}' does not exist.";
 
+        string tempZipPath = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}.zip");
         try
         {
-            string tempZipPath = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}.zip");
-
             using (var httpClient = new HttpClient())
             {
                 var fileBytes = await httpClient.GetByteArrayAsync(downloadUrl);
@@ -237,6 +236,7 @@ public partial class AdminApps(AppConfig appConfig, ConcurrentDictionary<string,
         }
         catch (Exception ex)
         {
+            if (File.Exists(tempZipPath)) File.Delete(tempZipPath);
             return "Error installing app: " + ex.Message;
         }
     }

@@ -315,6 +315,7 @@ public static class ClusterClientCache
 
         string sql = $"SELECT * FROM cluster_clients WHERE LOWER(id) = LOWER('{safeId}') OR LOWER(name) = LOWER('{safeId}')";
         string rawJson = db.Prompt(sql);
+        bool appRow = false;
 
         if (string.IsNullOrWhiteSpace(rawJson) || rawJson == "[]" || rawJson.StartsWith("Error:"))
         {
@@ -323,6 +324,7 @@ public static class ClusterClientCache
             if (!string.IsNullOrWhiteSpace(appRaw) && appRaw != "[]" && !appRaw.StartsWith("Error:"))
             {
                 rawJson = appRaw;
+                appRow = true;
             }
             else
             {
@@ -336,9 +338,8 @@ public static class ClusterClientCache
             if (list != null && list.Count > 0)
             {
                 var row = list[0];
-                // A row from either table is tried with the client parser first. An app row whose
-                // id holds a GUID can therefore be read as a client row.
-                var info = ParseClientRow(row) ?? ParseAppClientRow(row);
+                // Each row is read with the parser of the table it came from.
+                var info = appRow ? ParseAppClientRow(row) : ParseClientRow(row);
                 if (info != null)
                 {
                     Set(info);
@@ -363,10 +364,10 @@ public static class ClusterClientCache
         string secret = GetRowValue(new[] { "secret", "client_secret", "clientSecret" }) ?? "";
         string tsStr = GetRowValue(new[] { "timestamp" }) ?? "";
 
-        // A missing active flag means active. Only a value that parses as the integer 0 disables
-        // the client, so "false" stays active.
+        // A missing active flag means active. A value that parses as the integer 0, or "false"
+        // (a JSON boolean), disables the client.
         if (string.IsNullOrEmpty(activeStr)) activeStr = "1";
-        bool isActive = !(int.TryParse(activeStr, out int aVal) && aVal == 0);
+        bool isActive = !(int.TryParse(activeStr, out int aVal) && aVal == 0) && !activeStr.Equals("false", StringComparison.OrdinalIgnoreCase);
 
         // Both tenant and id must be GUIDs, or the row is dropped. A non-numeric timestamp becomes
         // 0.
@@ -422,7 +423,7 @@ public static class ClusterClientCache
         string tsStr = GetRowValue(new[] { "timestamp" }) ?? "";
 
         if (string.IsNullOrEmpty(activeStr)) activeStr = "1";
-        bool isActive = !(int.TryParse(activeStr, out int aVal) && aVal == 0);
+        bool isActive = !(int.TryParse(activeStr, out int aVal) && aVal == 0) && !activeStr.Equals("false", StringComparison.OrdinalIgnoreCase);
 
         if (Guid.TryParse(tenantStr, out var tGuid) && Guid.TryParse(clientIdStr, out var cGuid))
         {

@@ -149,7 +149,14 @@ public sealed class ClusterHostedService : BackgroundService
 
     private async Task RunClientReconcileLoopAsync(CancellationToken stoppingToken)
     {
-        ReconcileClientAgents(stoppingToken);
+        try
+        {
+            ReconcileClientAgents(stoppingToken);
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine($"[Cluster Client Hot-Reconcile Error] {ex.Message}");
+        }
 
         while (!stoppingToken.IsCancellationRequested)
         {
@@ -260,11 +267,13 @@ public sealed class ClusterHostedService : BackgroundService
             List<ClusterAppClientEntity>? dbClients = null;
             if (_db != null)
             {
+                // A failed query or unreadable rows leave the running agents as they are.
                 string json = _db.Prompt("SELECT * FROM cluster_app_clients WHERE active = 1");
-                if (!string.IsNullOrWhiteSpace(json) && !json.StartsWith("Error:") && json != "[]")
+                if (!string.IsNullOrWhiteSpace(json) && json != "[]")
                 {
+                    if (json.StartsWith("Error:")) return;
                     try { dbClients = JsonConvert.DeserializeObject<List<ClusterAppClientEntity>>(json); }
-                    catch { }
+                    catch { return; }
                 }
             }
 
@@ -767,6 +776,7 @@ public sealed class ClusterHostedService : BackgroundService
             // kept only until the next attempt.
             if (response.StatusCode != HttpStatusCode.NotFound || candidatePaths.Count == 1)
             {
+                lastResponse?.Dispose();
                 return response;
             }
 

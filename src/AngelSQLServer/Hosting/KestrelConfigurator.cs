@@ -27,9 +27,8 @@ namespace AngelSQLServer.Hosting
             }
 
             int requestTimeout = 10;
-            // TryParse writes 0 on failure, so a non-numeric value yields a zero keep-alive
-            // timeout, not the initial 10.
-            int.TryParse(parameters["request_timeout"], out requestTimeout);
+            // TryParse writes 0 on failure, so a non-numeric value is set back to 10.
+            if (!int.TryParse(parameters["request_timeout"], out requestTimeout)) requestTimeout = 10;
 
             webHost.ConfigureKestrel(options =>
             {

@@ -20,6 +20,8 @@ namespace AngelSQLServer.Security
 
             app.Use(async (context, next) =>
             {
+                var passed = false;
+                Task Next() { passed = true; return next(); }
                 try
                 {
                     var ip = context.Connection.RemoteIpAddress;
@@ -32,13 +34,14 @@ namespace AngelSQLServer.Security
                         if (risultato.StartsWith("Error:"))
                         {
                             Console.WriteLine(risultato);
-                            await next();
+                            context.Response.StatusCode = 403;
+                            await context.Response.WriteAsync("Ip not allowed");
                             return;
                         }
 
                         if (risultato != "[]")
                         {
-                            await next();
+                            await Next();
                             return;
                         }
 
@@ -54,7 +57,7 @@ namespace AngelSQLServer.Security
                         if (risultato.StartsWith("Error:"))
                         {
                             Console.WriteLine(risultato);
-                            await next();
+                            await Next();
                             return;
                         }
 
@@ -68,11 +71,11 @@ namespace AngelSQLServer.Security
 
 
 
-                    await next();
+                    await Next();
                 }
-                catch
+                catch when (!passed)
                 {
-                    // IGNORA COMPLETAMENTE QUALSIASI ERRORE
+                    // IGNORA QUALSIASI ERRORE DEL CONTROLLO
                 }
             });
 
