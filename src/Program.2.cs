@@ -42,7 +42,7 @@ public partial class Program
                 permissions.Show();
             }
             Credentials credentials = new Credentials();
-            if (credentials.IsRoot() == false)
+            if (credentials.IsRoot())
             {
                 Console.WriteLine("El servidor no se puede ejecutar como Super User [Root]");
                 return 1;
@@ -212,7 +212,7 @@ public partial class Program
                         if (!File.Exists(clientdirectory + clientName+ "_promts.tcz")) continue;
                         Console.ForegroundColor = cx;
                         var txt = new DBFile();
-                        txt.LoadJsonFromFile(clientdirectory + clientName + "_promts", connections);
+                        txt.LoadJsonFromFile(clientdirectory + clientName + "_promts.tcz", connections);
                     }
                 
                     // Init monitor
@@ -271,11 +271,11 @@ public partial class Program
                         foreach (Data database in serverWebConfig.IncludeDbPromts)
                         {
                             var loggerApps = new LoggerService(directory, serverweb, promts, connections, null);
-                            if (!loggerApps.IsActive())
+                            if (!loggerApps.IsActive() || loggerApps._PID == Environment.ProcessId)
                             {
 
                                 loggerApps.Active();
-                                var webApp = new AngelWebApp(AngelApp.Create(serverweb,  System.Net.IPAddress.Parse(database.Port), 3328, database.Promts, database.DB), database)
+                                var webApp = new AngelWebApp(AngelApp.Create(serverweb,  System.Net.IPAddress.Parse(database.IP), 3328, database.Promts, database.DB), database)
                                 {
                                     AngelApp = new AngelApp(serverweb, database.IP ,"http://"+ database.IP + ":"+ database.Port)
                                     {
@@ -407,7 +407,7 @@ public partial class Program
                         }catch(Exception ex) { Console.WriteLine(ex.Message); }
 
                     }
-                    catch { }
+                    catch (Exception ex) { Monitor.ShowLine("Error: " + ex.Message, ConsoleColor.Red); }
                 }
 
                 serverWebConfig = ClusterBootstrap.ConfigureWebServer(serverWebConfig, directory, ClusterBootstrap.GetClusterFile());
@@ -505,7 +505,7 @@ public partial class Program
                                 Name="proxy",
                                 Database = "proxy",
                                 User = "admin",
-                                Password = "admin"
+                                Password = appConfig.Password
                             };
 
                             var httpMetrics = new HttpMetrics();
@@ -769,7 +769,8 @@ public partial class Program
                         {
                             Interlocked.Decrement(ref httpMetrics.CurrentConnections);
                             Interlocked.Increment(ref httpMetrics.CompletedRequests);
-                            Interlocked.Increment(ref httpMetrics.NotImplementedRequests);
+                            if (context.Response.StatusCode == StatusCodes.Status501NotImplemented)
+                                Interlocked.Increment(ref httpMetrics.NotImplementedRequests);
                             return Task.CompletedTask;
                         });
                     }
@@ -816,7 +817,7 @@ public partial class Program
                     await next();
                 });
                 app.MapGet(
-                 pattern: "/",
+                 pattern: "{**catch-all}",
                  handler: async (HttpContext context) =>
                  {
                      bool isAdminPort =
@@ -1005,6 +1006,7 @@ public partial class Program
 
                 async Task<string> ReadBody(string json)
                 {
+                    string result = null;
                     try
                     {
                         string content = await Task.Run(() =>

@@ -174,13 +174,13 @@ public partial class Program
         }
 
         string pathOnly = context.Request.Path.Value?.TrimStart('/') ?? "";
-        string physicalPath = Path.Combine(wwwrootPath, pathOnly.Replace('/', Path.DirectorySeparatorChar));
+        string physicalPath = Path.GetFullPath(Path.Combine(wwwrootPath, pathOnly.Replace('/', Path.DirectorySeparatorChar)));
 
         if (isAdminPort)
         {
             // Local Admin Server on Port 4428: Continue serving static files
             var contentTypeProvider = new FileExtensionContentTypeProvider();
-            if (!string.IsNullOrEmpty(pathOnly) && File.Exists(physicalPath))
+            if (!string.IsNullOrEmpty(pathOnly) && physicalPath.StartsWith(Path.GetFullPath(wwwrootPath) + Path.DirectorySeparatorChar) && File.Exists(physicalPath))
             {
                 if (!contentTypeProvider.TryGetContentType(physicalPath, out var contentType))
                 {
@@ -389,7 +389,7 @@ public partial class Program
                 proxyReq.Headers[kvp.Key] = kvp.Value.ToString();
             }
 
-            // Read errors are ignored, so the request is still sent, without a body.
+            // A read error answers with an error, so the request is never sent without its body.
             if (context.Request.ContentLength > 0 || (context.Request.Body != null && context.Request.Body.CanRead))
             {
                 try
@@ -401,7 +401,10 @@ public partial class Program
                         proxyReq.BodyBase64 = Convert.ToBase64String(ms.ToArray());
                     }
                 }
-                catch { } // Ignore stream read errors
+                catch (Exception ex)
+                {
+                    return Results.Content($"Error: No se pudo leer el cuerpo de la solicitud: {ex.Message}", "text/plain");
+                }
             }
 
             try

@@ -85,8 +85,8 @@ public partial class Program
         if (!Directory.Exists(wwwrootPath))
             wwwrootPath = Path.Combine(Environment.CurrentDirectory, "wwwroot");
 
-        string physicalPath = Path.Combine(wwwrootPath, (context.Request.Path.Value ?? "").TrimStart('/'));
-        if (File.Exists(physicalPath))
+        string physicalPath = Path.GetFullPath(Path.Combine(wwwrootPath, (context.Request.Path.Value ?? "").TrimStart('/')));
+        if (physicalPath.StartsWith(Path.GetFullPath(wwwrootPath) + Path.DirectorySeparatorChar) && File.Exists(physicalPath))
             return Results.File(physicalPath, new FileExtensionContentTypeProvider().TryGetContentType(physicalPath, out var contentType) ? contentType : "application/octet-stream");
 
         if (!string.IsNullOrWhiteSpace(webConfig.ProxyUrl))

@@ -167,7 +167,6 @@ public partial class Program
                     AngelSQLdBMessages m = new AngelSQLdBMessages();
                     m.Message = r["message"].ToString();
                     m.Message_date = r["timestamp"].ToString();
-                    mem.SQLExec($"DELETE FROM messages WHERE id = '{r["id"]?.ToString()?.Replace("'", "''")}'");
                     msgs.Add(m);
                 }
 
@@ -177,8 +176,13 @@ public partial class Program
                     if (upsertResult.StartsWith("Error:"))
                     {
                         Monitor.ShowLine(upsertResult, ConsoleColor.Red);
+                        continue;
                     }
                 }
+
+                // Removed from the buffer only once stored, so a failed upsert keeps them for the next pass.
+                foreach (DataRow r in dt.Rows)
+                    mem.SQLExec($"DELETE FROM messages WHERE id = '{r["id"]?.ToString()?.Replace("'", "''")}'");
             }
         });
 
@@ -422,12 +426,14 @@ public partial class Program
                 await context.Response.Body.WriteAsync(rewrittenBodyBytes);
                 return Results.Empty;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Monitor.ShowLine($"Error: {ex.Message}", ConsoleColor.Red);
                 var contenido = physical.ReadManifestResource("htmldoc.NotFound.csx");
                 if (!string.IsNullOrWhiteSpace(contenido))
                 {
                     var response = ResolveRemoteResource(context, true, null, null, contenido);
+                    context.Response.StatusCode = StatusCodes.Status404NotFound;
                     context.Response.ContentLength = response.Data.Length;
                     await context.Response.Body.WriteAsync(response.Data);
                     return Results.Empty;
