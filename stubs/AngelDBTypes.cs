@@ -1,5 +1,5 @@
 // Stand-in for the parts of the maker's AngelDB and AngelDBTools libraries (not served by any
-// registry) that only the standalone entry point (Program.2.cs) and the credential file use:
+// registry) that only the standalone entry point (Program.StandaloneMain.cs) and the credential file use:
 // plain holders and small working helpers, with only the members that AngelSQLServer calls.
 using System.Diagnostics;
 using System.Security.Cryptography;
