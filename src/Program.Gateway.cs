@@ -19,7 +19,7 @@ public partial class Program
     private static readonly HttpClient _gatewayHttpClient = new();
 
     /// <summary>The resources embedded in this program (htmldoc/NotFound.csx).</summary>
-    internal static class physical
+    internal static class EmbeddedResources
     {
         internal static string? ReadManifestResource(string name)
         {

@@ -26,6 +26,7 @@ using System.Threading;
 using Microsoft.Extensions.Hosting;
 using System.Data;
 using Microsoft.AspNetCore.Http.HttpResults;
+using Newtonsoft.Json;
 using Monitor = AngelDB.Monitor;
 
 /// <summary>
@@ -243,7 +244,7 @@ public partial class Program
                         var txt = new DBFile();
                         string json = txt.LoadJsonFromFile(appsettingsFile, connections);
 
-                        appConfig = NewtonsoftJson.ConvertTo<AppConfig>(json);
+                        appConfig = JsonConvert.DeserializeObject<AppConfig>(json);
                         builder.WebHost.UseUrls(appConfig.Urls ?? "http://localhost:5000");
 
                         serverWebConfig = new ServerWebConfig
@@ -306,7 +307,7 @@ public partial class Program
                             if (File.Exists(fileconfigapps))
                             {
                                 string jsonconfigapps = txt.LoadJsonFromFile(fileconfigapps, null);
-                                var appsconfig = NewtonsoftJson.ConvertTo<AppsConfig>(jsonconfigapps);
+                                var appsconfig = JsonConvert.DeserializeObject<AppsConfig>(jsonconfigapps);
                                 if (appsconfig != null)
                                 {
 

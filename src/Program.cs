@@ -356,7 +356,7 @@ public partial class Program
             // Verificar existencia del proyecto de enrutamiento
             if (string.IsNullOrWhiteSpace(cliente) || cliente.Equals("favicon.ico", StringComparison.OrdinalIgnoreCase) || !TenantExists(cliente, apps, connections))
             {
-                var contenido = physical.ReadManifestResource("htmldoc.NotFound.csx");
+                var contenido = EmbeddedResources.ReadManifestResource("htmldoc.NotFound.csx");
                 if (!string.IsNullOrWhiteSpace(contenido))
                 {
                     var response = ResolveRemoteResource(context, true, null, null, contenido);
@@ -409,7 +409,7 @@ public partial class Program
                 var bodyBytes = response.Data ?? [];
                 if (context.Response.StatusCode == StatusCodes.Status404NotFound && bodyBytes.Length == 0 && string.IsNullOrWhiteSpace(cliente))
                 {
-                    var contenido = physical.ReadManifestResource("htmldoc.NotFound.csx");
+                    var contenido = EmbeddedResources.ReadManifestResource("htmldoc.NotFound.csx");
                     if (!string.IsNullOrWhiteSpace(contenido))
                     {
                         response = ResolveRemoteResource(context, true, null, null, contenido);
@@ -429,7 +429,7 @@ public partial class Program
             catch (Exception ex)
             {
                 Monitor.ShowLine($"Error: {ex.Message}", ConsoleColor.Red);
-                var contenido = physical.ReadManifestResource("htmldoc.NotFound.csx");
+                var contenido = EmbeddedResources.ReadManifestResource("htmldoc.NotFound.csx");
                 if (!string.IsNullOrWhiteSpace(contenido))
                 {
                     var response = ResolveRemoteResource(context, true, null, null, contenido);

@@ -115,11 +115,6 @@ namespace AngelDB
         public static int ModeDebugMonitorActive;
     }
 
-    public static class NewtonsoftJson
-    {
-        public static T ConvertTo<T>(string json) => JsonConvert.DeserializeObject<T>(json)!;
-    }
-
     public class DBFile
     {
         public string LoadJsonFromFile(string file, DB? db) => File.ReadAllText(file);
