@@ -49,7 +49,6 @@ public partial class Program
                 return 1;
             }
             Console.Title = DateTime.Now.ToString("yyyyMMdd HH:mm:ss ");
-            bool modeDebug = true;
             Promts promts = new Promts();
             AngelDB.DB connections = new AngelDB.DB(promts);
             string directory = connections.Directory;
@@ -63,38 +62,38 @@ public partial class Program
                 ConcurrentDictionary<string, DateTime> _nodeCooldowns = new ConcurrentDictionary<string, DateTime>();
                 ConcurrentDictionary<string, int> _domainRRIndexes = new ConcurrentDictionary<string, int>();
                 string result = null;
-                var promts2 = new Promts();
-                string cs = "SERVERPROD";
-                ConsoleColor cx = Console.ForegroundColor;
-            string fileNameApp = Path.Combine(directory, cs + ".tcz");
+                var appPromts = new Promts();
+                string serverProd = "SERVERPROD";
+                ConsoleColor consoleColor = Console.ForegroundColor;
+            string fileNameApp = Path.Combine(directory, serverProd + ".tcz");
             if (File.Exists(fileNameApp))
                 {
-                    var loggerApps = new LoggerService(directory, cs, promts2, connections, null);
+                    var loggerApps = new LoggerService(directory, serverProd, appPromts, connections, null);
                     if (!loggerApps.IsActive())
                     {
                         loggerApps.Active();
-                        promts2.Name = cs;
-                        promts2.Database = cs;
-                        promts2.Port = "4328";
-                        promts2.User = "admin";
-                        promts2.Serverprod = true;
-                        promts2.Password = Guid.NewGuid().ToString("N");
-                        promts2.StartTime = DateTimeOffset.UtcNow;
-                        var db2 = new DB(promts2);
-                        db2.Name = cs;
-                        db2.SetPromts(promts2);
-                        connections.SetDBCluster(cs, db2);
-                        db2.Prompt(AngelDB.CreateTablesSQL.Tables);
-                        var prodApp = new AngelApp(cs, "prod", "http://192.168.56.16:3328")
+                        appPromts.Name = serverProd;
+                        appPromts.Database = serverProd;
+                        appPromts.Port = "4328";
+                        appPromts.User = "admin";
+                        appPromts.Serverprod = true;
+                        appPromts.Password = Guid.NewGuid().ToString("N");
+                        appPromts.StartTime = DateTimeOffset.UtcNow;
+                        var appDb = new DB(appPromts);
+                        appDb.Name = serverProd;
+                        appDb.SetPromts(appPromts);
+                        connections.SetDBCluster(serverProd, appDb);
+                        appDb.Prompt(AngelDB.CreateTablesSQL.Tables);
+                        var prodApp = new AngelApp(serverProd, "prod", "http://192.168.56.16:3328")
                         {
-                            Connection = db2,
+                            Connection = appDb,
                             Puerto = "3328",
                             ProxyUrl = "http://192.168.56.16:3328",
-                            Watcher = new WatcherService(db2),
+                            Watcher = new WatcherService(appDb),
                             Metrics = new Metrics()
                         };
-                        apps.TryAdd(cs, prodApp);
-                    Monitor.ShowLine("PRODUCCIÓN: " + promts2.Directory, ConsoleColor.DarkGreen);
+                        apps.TryAdd(serverProd, prodApp);
+                    Monitor.ShowLine("PRODUCCIÓN: " + appPromts.Directory, ConsoleColor.DarkGreen);
                     }
                     else
                     {
@@ -105,33 +104,31 @@ public partial class Program
                 {
                  Monitor.ShowLine("PRODUCCIÓN: No se encontró el archivo de configuración " + fileNameApp, ConsoleColor.Yellow);
                 }
-                string getdirectory = directory;
-                foreach (string file in Directory.GetFiles(getdirectory, "*.tcz"))
+                foreach (string file in Directory.GetFiles(directory, "*.tcz"))
                 {
-                    Console.ForegroundColor = cx;
-                    var txt = new DBFile();
-                    txt.LoadJsonFromFile(file, connections);
-                string token = file.Substring(getdirectory.Length, file.Length - getdirectory.Length - 4);
+                    Console.ForegroundColor = consoleColor;
+                    var dbFile = new DBFile();
+                    dbFile.LoadJsonFromFile(file, connections);
+                string token = file.Substring(directory.Length, file.Length - directory.Length - 4);
                 string validateToken = Path.GetFileNameWithoutExtension(file);
-                if (string.Equals(validateToken, cs, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(validateToken, serverProd, StringComparison.OrdinalIgnoreCase))
                     continue;
                     if (token.Contains("_"))
                 {
                     continue;
                 }
                     
-                    var loggerApps = new LoggerService(directory, token, promts2, connections, null);
+                    var loggerApps = new LoggerService(directory, token, appPromts, connections, null);
                     if (!loggerApps.IsActive())
                     {
                         loggerApps.Active();
-                        string metrics = promts2.PORT_HTTPS + ":" + promts2.PORT_HTTP +" " + promts2.CONNECTIONS+ " " + promts2.LIMIT_HTTP+ " " + promts2.WORK_DIR+ " " + promts2.DUMMY_IP;
-                        var tokenApp = new AngelApp(token,"prod",promts2.ServerProd)
+                        var tokenApp = new AngelApp(token,"prod",appPromts.ServerProd)
                         {
                             Connection = connections,
-                            Server = AngelApp.Create(token, new System.Net.IPEndPoint(System.Net.IPAddress.Any, 5000), promts2, promts2.ServerProd, connections),
+                            Server = AngelApp.Create(token, new System.Net.IPEndPoint(System.Net.IPAddress.Any, 5000), appPromts, appPromts.ServerProd, connections),
                             Puerto ="5000",
-                            ProxyUrl= promts2.ServerProd,
-                            Watcher = new WatcherService(promts2, connections),
+                            ProxyUrl= appPromts.ServerProd,
+                            Watcher = new WatcherService(appPromts, connections),
                             Metrics = new Metrics()
                         };
                         apps.TryAdd(token, tokenApp);
@@ -160,8 +157,8 @@ public partial class Program
                 // 1. APAGADO REMOTO O LOCAL (PARAR) (Aplica a Producción y DBs)
                 if ("stop".Equals(action, StringComparison.OrdinalIgnoreCase))
                 {
-                    string appName = args.Length > 1 ? args[1] : cs;
-                    LoggerService stopLogger = new LoggerService(directory, appName, promts2, connections);
+                    string appName = args.Length > 1 ? args[1] : serverProd;
+                    LoggerService stopLogger = new LoggerService(directory, appName, appPromts, connections);
                     if (stopLogger.IsActive())
                     {
                         stopLogger.Dessactive();
@@ -175,8 +172,8 @@ public partial class Program
                 }
                 else if ("status".Equals(action, StringComparison.OrdinalIgnoreCase))
                 {
-                    string appName = args.Length > 1 ? args[1] : cs;
-                    LoggerService stopLogger = new LoggerService(directory, appName, promts2, connections);
+                    string appName = args.Length > 1 ? args[1] : serverProd;
+                    LoggerService stopLogger = new LoggerService(directory, appName, appPromts, connections);
                     if (stopLogger.IsActive())
                     {
                         Monitor.ShowLine($"AngelSQLServer: App '{appName}' está ACTIVA'", ConsoleColor.Yellow);
@@ -201,19 +198,18 @@ public partial class Program
                 else
                     Monitor.ShowLine($"cluster not found: {clusterMessage}", ConsoleColor.DarkCyan);
 
-                string clientdirectory = directory;
                 _ = Task.Run(async () =>
                 {
                     await Task.Delay(1000);
-                    ConsoleColor cx = Console.ForegroundColor;
-                    foreach (string file in Directory.GetFiles(clientdirectory, "AngelSQLServer_*.json"))
+                    ConsoleColor consoleColor = Console.ForegroundColor;
+                    foreach (string file in Directory.GetFiles(directory, "AngelSQLServer_*.json"))
                     {
                         string clientName = Path.GetFileNameWithoutExtension(file);
                         clientName = clientName.Substring("AngelSQLServer_".Length);
-                        if (!File.Exists(clientdirectory + clientName+ "_promts.tcz")) continue;
-                        Console.ForegroundColor = cx;
-                        var txt = new DBFile();
-                        txt.LoadJsonFromFile(clientdirectory + clientName + "_promts.tcz", connections);
+                        if (!File.Exists(directory + clientName+ "_promts.tcz")) continue;
+                        Console.ForegroundColor = consoleColor;
+                        var dbFile = new DBFile();
+                        dbFile.LoadJsonFromFile(directory + clientName + "_promts.tcz", connections);
                     }
                 
                     // Init monitor
@@ -241,8 +237,8 @@ public partial class Program
                 {
                     try
                     {
-                        var txt = new DBFile();
-                        string json = txt.LoadJsonFromFile(appsettingsFile, connections);
+                        var dbFile = new DBFile();
+                        string json = dbFile.LoadJsonFromFile(appsettingsFile, connections);
 
                         appConfig = JsonConvert.DeserializeObject<AppConfig>(json);
                         builder.WebHost.UseUrls(appConfig.Urls ?? "http://localhost:5000");
@@ -286,10 +282,10 @@ public partial class Program
                                         Watcher = new WatcherService(serverWebConfig.Promts, connections)
                                     }
                                 };
-                                AngelDB.DB db2 = new AngelDB.DB(database.Promts);
-                                db2.SetPromts(database.Promts);
-                                connections.SetDBCluster(serverweb, db2);
-                                db2.Prompt(AngelDB.CreateTablesSQL.Tables);
+                                AngelDB.DB appDb = new AngelDB.DB(database.Promts);
+                                appDb.SetPromts(database.Promts);
+                                connections.SetDBCluster(serverweb, appDb);
+                                appDb.Prompt(AngelDB.CreateTablesSQL.Tables);
                                 webApp.Database = database;
                                 serverWebConfig.AngelApps.Add(webApp);
                                 AngelDB.Monitor.ShowLine("WEB SERVERS: " + database.Promts.Directory, ConsoleColor.DarkYellow);
@@ -306,7 +302,7 @@ public partial class Program
                             string fileconfigapps = Path.Combine(directory, "grid_apps.json");
                             if (File.Exists(fileconfigapps))
                             {
-                                string jsonconfigapps = txt.LoadJsonFromFile(fileconfigapps, null);
+                                string jsonconfigapps = dbFile.LoadJsonFromFile(fileconfigapps, null);
                                 var appsconfig = JsonConvert.DeserializeObject<AppsConfig>(jsonconfigapps);
                                 if (appsconfig != null)
                                 {
@@ -317,13 +313,12 @@ public partial class Program
                                         {
                                             try {
                                                 ConcurrentDictionary<string, AngelApp> _grid_apps = new ConcurrentDictionary<string, AngelApp>();
-                                                string dir = directory;
                                                 Monitor.ShowLine("grid_apps:" + appsconfig.Apps.Count, ConsoleColor.DarkYellow);
                                                 foreach (GridApps file in appsconfig.Apps)
                                                 {
                                                     AngelDB.Monitor.ShowLine("grid_apps:" + file.Port + "." + file.App + "." + file.Status + " _status:" + file._status + " _volume:" + file._volume, ConsoleColor.DarkCyan);
                                                     string fileApp = file.App;
-                                                    var promts3 = new Promts()
+                                                    var gridPromts = new Promts()
                                                     {
                                                         Name = fileApp,
                                                         DEBUG_MODE= file._volume,
@@ -334,17 +329,15 @@ public partial class Program
                                                         Password = Guid.NewGuid().ToString("N"),
                                                         StartTime = DateTimeOffset.UtcNow
                                                     };
-                                                    promts3.ReadLimits(directory);
+                                                    gridPromts.ReadLimits(directory);
 
-                                                    var db2 = new DB(promts3);
-                                                    db2.Name = fileApp;
-                                                    connections.SetDBCluster(fileApp, db2);
-                                                    db2.SetPromts(promts3);
-                                                    db2.Prompt(AngelDB.CreateTablesSQL.Tables);
+                                                    var appDb = new DB(gridPromts);
+                                                    appDb.Name = fileApp;
+                                                    connections.SetDBCluster(fileApp, appDb);
+                                                    appDb.SetPromts(gridPromts);
+                                                    appDb.Prompt(AngelDB.CreateTablesSQL.Tables);
 
                                                     string pathapp = Path.Combine(directory, fileApp + ".tcz");
-                                                    string appsPathPromts = Path.Combine(directory, fileApp + "_promts.tcz");
-                                                    string packageJsonPath = directory.TrimEnd('/') + "/" + fileApp + "_package.json";
                                                     Console.WriteLine("fileApp:" + fileApp +" directory:" +  directory+" File.Exists(fileNameApp):" + pathapp);
 
                                                     if (File.Exists(pathapp) && Directory.Exists(Path.Combine(directory, fileApp)))
@@ -353,20 +346,17 @@ public partial class Program
                                                         if (!loggerApps.IsActive())
                                                         {
                                                             loggerApps.Active();
-                                                            ConsoleColor cxv = Console.ForegroundColor;
-                                                            string cs1 = "production";
                                                             string packageJsonPathProd = Path.Combine(directory, fileApp);
                                                             Console.Write("fileNameApp: " + fileApp + " packageJsonPath" + packageJsonPathProd);
                                                             Directory.CreateDirectory(packageJsonPathProd);
                                                         
-                                                            string metrics = promts3.PORT_HTTPS + ":" + promts3.PORT_HTTP + " " + promts3.CONNECTIONS + " " + promts3.LIMIT_HTTP + " " + promts3.WORK_DIR + " " + promts3.DUMMY_IP;
                                                             var gridApp = new AngelApp(fileApp, "production", GetServerProd(directory, fileApp, appConfig, false))
                                                             {
                                                                 Connection = connections,
-                                                                Server = AngelApp.Create(fileApp, new IPEndPoint(IPAddress.Any, promts3.ServerProdPort), promts3, promts3.ServerProd, connections),
+                                                                Server = AngelApp.Create(fileApp, new IPEndPoint(IPAddress.Any, gridPromts.ServerProdPort), gridPromts, gridPromts.ServerProd, connections),
                                                                 Puerto = file.Port,
-                                                                ProxyUrl = promts3.ServerProd,
-                                                                Watcher = new WatcherService(promts3, connections),
+                                                                ProxyUrl = gridPromts.ServerProd,
+                                                                Watcher = new WatcherService(gridPromts, connections),
                                                                 Metrics = new Metrics()
                                                             };
                                                             _grid_apps.TryAdd(fileApp, gridApp);
@@ -377,7 +367,7 @@ public partial class Program
                                                         }
                                                     } else
                                                     {
-                                                        Monitor.ShowLine(dir + fileApp + " No se encontrò el archivo o directorio:" + dir + fileApp, ConsoleColor.Cyan);
+                                                        Monitor.ShowLine(directory + fileApp + " No se encontrò el archivo o directorio:" + directory + fileApp, ConsoleColor.Cyan);
                                                     }
 
                                                 }
@@ -509,8 +499,6 @@ public partial class Program
                                 Password = appConfig.Password
                             };
 
-                            var httpMetrics = new HttpMetrics();
-                            httpMetrics.StartedAtUtc = DateTime.Now;
 
                             AngelWebApp angelWebApp = new AngelWebApp(
                                 AngelApp.Create(Path.GetFileName(directory), serverWebConfig.ProxyUrl, serverWebConfig.ProxyUrl),
@@ -673,8 +661,6 @@ public partial class Program
                 {
                     KeepAliveInterval = TimeSpan.FromSeconds(30)
                 });
-                string pathd = directory;
-                bool mockup = false;
                 app.UseWhen(context =>
                 {
                     return Path.GetExtension(context.Request.Path.ToString()).ToLower() == ".php";
@@ -684,20 +670,20 @@ public partial class Program
                     {
                         string requestPath = $"{context.Request.Path}{context.Request.QueryString}";
                         AngelDB.Monitor.ShowLine(requestPath, ConsoleColor.DarkYellow);
-                        var finalPath = Path.Combine(pathd, context.Request.Path.ToString().TrimStart('/'));
+                        var finalPath = Path.Combine(directory, context.Request.Path.ToString().TrimStart('/'));
                         var folder = Path.GetDirectoryName(finalPath);
 
-                        AngelDB.Monitor.ShowLine(pathd, ConsoleColor.DarkYellow);
+                        AngelDB.Monitor.ShowLine(directory, ConsoleColor.DarkYellow);
                         AngelDB.Monitor.ShowLine(folder + "/.htawsn", ConsoleColor.DarkYellow);
 
                         if (File.Exists(folder + "/.htawsn"))
                         {
-                            var txt = new DBFile();
+                            var dbFile = new DBFile();
                             string rewrites = "";
                             
                             try
                             {
-                                rewrites = "/" + txt.ReadAllText(folder + "/.htawsn", connections);
+                                rewrites = "/" + dbFile.ReadAllText(folder + "/.htawsn", connections);
                                 } catch(Exception ex)
                                 {
                                     rewrites = "/" + File.ReadAllText(folder + "/.htawsn");
@@ -1114,11 +1100,11 @@ public partial class Program
                     if (!isConnected)
                     {
                         // Si no está en el clúster o no está conectado, redirigir o proxyear a nuestra aplicación local de producción
-                        var prodUrl2 = FindLocalTenantBaseUrl(cliente, apps);
-                        if (!string.IsNullOrEmpty(prodUrl2))
+                        var prodUrl = FindLocalTenantBaseUrl(cliente, apps);
+                        if (!string.IsNullOrEmpty(prodUrl))
                         {
                             string reqPath = path.StartsWith("/") ? path : "/" + path;
-                            return await ProxyToLocalAppAsync(prodUrl2, reqPath + context.Request.QueryString.Value, cliente, context);
+                            return await ProxyToLocalAppAsync(prodUrl, reqPath + context.Request.QueryString.Value, cliente, context);
                         }
                         return Results.Content(
                             $"Error: El cliente remoto '{cliente}' no tiene una sesión de conexión activa en este momento vía AngelRemote.\n\n" +
@@ -1234,8 +1220,8 @@ public partial class Program
                     bool isConnected = clusterService?.Server != null && clusterService.Server.IsClientConnected(tenantId, clientId);
                     if (!isConnected)
                     {
-                        var prodUrl2 = FindLocalTenantBaseUrl(cliente, apps);
-                        if (!string.IsNullOrEmpty(prodUrl2))
+                        var prodUrl = FindLocalTenantBaseUrl(cliente, apps);
+                        if (!string.IsNullOrEmpty(prodUrl))
                         {
                             string reqPath = (context.Request.Path.Value ?? "/");
                             if (reqPath.StartsWith("/" + cliente, StringComparison.OrdinalIgnoreCase))
@@ -1246,7 +1232,7 @@ public partial class Program
                                     reqPath = "/";
                                 }
                             }
-                            return await ProxyToLocalAppAsync(prodUrl2, reqPath + context.Request.QueryString.Value, cliente, context);
+                            return await ProxyToLocalAppAsync(prodUrl, reqPath + context.Request.QueryString.Value, cliente, context);
                         }
                         return Results.Content(
                             $"Error: El cliente remoto '{cliente}' no tiene una sesión de conexión activa en este momento vía AngelRemote.\n\n" +
