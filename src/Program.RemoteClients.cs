@@ -205,7 +205,7 @@ public partial class Program
         {
             // Custom Customer App Stub Port: Forward everything to remote clients!
 
-            // --- SOPORTE PARA BALANCEO DE CARGA EN FRAGMENTO 1: Dominios Virtuales que mapean a una sola ruta física ---
+            // --- SOPORTE PARA BALANCEO DE CARGA: Dominios Virtuales que mapean a una sola ruta física ---
             if (!string.IsNullOrWhiteSpace(cliente) && cliente.Contains(','))
             {
                 var routesList = cliente.Split(',', StringSplitOptions.RemoveEmptyEntries)
@@ -280,7 +280,7 @@ public partial class Program
                                 if (!string.IsNullOrEmpty(content) && content.StartsWith("Error:"))
                                 {
                                     // Failover depends on these exact phrases in the error texts
-                                    // produced below and in ResolveClusterClient. If that wording
+                                    // produced below and in ResolveGatewayClientWithInfo. If that wording
                                     // changes, failed nodes are returned to the caller instead of
                                     // being skipped. Any other "Error:" result is returned without
                                     // trying the next node.
@@ -330,7 +330,7 @@ public partial class Program
                 }
 
                 // This is always true here, because the admin port returned earlier. Unresolved
-                // clients without a web server go to HandleFallback with the full original path
+                // clients without a web server go to ServeWwwRootWithProxyAsync with the full original path
                 // and query.
                 if (!isAdminPort)
                 {
@@ -343,20 +343,20 @@ public partial class Program
 
             //Path and query handling
             // If the subpath already contains a question mark, it is a full path and query
-            string targetPath2;
+            string targetPathAndQuery;
             // A subpath that already holds "?" is taken as path plus query, so the request's own
             // query string is not appended a second time.
             if (!string.IsNullOrEmpty(subpath) && subpath.Contains("?"))
             {
-                targetPath2 = subpath.StartsWith("/") ? subpath : "/" + subpath;
+                targetPathAndQuery = subpath.StartsWith("/") ? subpath : "/" + subpath;
             }
             else
             {
                 string basePath = string.IsNullOrWhiteSpace(subpath) || subpath == "/" ? "/index.html" : "/" + subpath.TrimStart('/');
                 var query = context.Request.QueryString.Value ?? "";
-                targetPath2 = basePath + query;
+                targetPathAndQuery = basePath + query;
             }
-            targetPath2 = RewriteInjectedAssetRequestPath(targetPath2, cliente, apps);
+            targetPathAndQuery = RewriteInjectedAssetRequestPath(targetPathAndQuery, cliente, apps);
 
             // When Server is null, isOnline is false as well, so that case also takes the offline
             // branch first.
@@ -366,7 +366,7 @@ public partial class Program
                 string? targetWebServerOffline = FindLocalTenantBaseUrl(cliente, apps);
                 if (!string.IsNullOrEmpty(targetWebServerOffline))
                 {
-                    return await ProxyToLocalAppAsync(targetWebServerOffline, targetPath2, cliente, context);
+                    return await ProxyToLocalAppAsync(targetWebServerOffline, targetPathAndQuery, cliente, context);
                 }
                 return Results.Content($"Error: El cliente remoto '{cliente}' no tiene una sesión de conexión activa en este momento vía AngelRemote.\n\nRazón: El nodo cliente no está conectado por túnel TCP TLS al Master.\nAcción: Inicia la aplicación o servicio cliente con el archivo cluster_{cliente}.json apuntando a este servidor.", "text/plain");
             }
@@ -380,7 +380,7 @@ public partial class Program
             var proxyReq = new ClusterHttpProxyRequest
             {
                 Method = context.Request.Method ?? "GET",
-                PathAndQuery = targetPath2
+                PathAndQuery = targetPathAndQuery
             };
 
             foreach (var kvp in context.Request.Headers)

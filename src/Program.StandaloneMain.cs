@@ -739,8 +739,7 @@ public partial class Program
                         AngelDB.Monitor.ShowLine($"{elapsedMs}ms", ConsoleColor.DarkBlue);
                     }
 
-                    var _webMetrics = serverWebConfig.Metrics;
-                    HttpMetrics? httpMetrics = _webMetrics.Http;
+                    HttpMetrics? httpMetrics = serverWebConfig.Metrics.Http;
                     if (httpMetrics != null)
                     {
                         Interlocked.Increment(ref httpMetrics.CurrentConnections);

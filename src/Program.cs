@@ -125,13 +125,13 @@ public partial class Program
         }
 
         // 5. Registrar la aplicación principal en la tabla connections
-        var connections2 = new
+        var mainConnection = new
         {
             id = "AngelSQLServer",
             directory = Environment.CurrentDirectory.Replace("\\", "/") + "/dev",
             main = 1
         };
-        result = connections.UpsertInto("connections", connections2);
+        result = connections.UpsertInto("connections", mainConnection);
         if (result.StartsWith("Error:"))
         {
             Monitor.ShowLine(result, ConsoleColor.Red);

@@ -31,10 +31,9 @@ namespace AngelSQLServer
             string secret  = (message.Secret    ?? "").ToString().Trim();
             int    active  = 1;
 
-            int parsedActive = 0;
             // A missing or non-numeric Active keeps the default of 1. Any parsed integer is stored
             // as-is, not limited to 0 or 1.
-            if (int.TryParse((string?)message.Active?.ToString(), out parsedActive)) active = parsedActive;
+            if (int.TryParse((string?)message.Active?.ToString(), out int parsedActive)) active = parsedActive;
 
             if (string.IsNullOrWhiteSpace(tenant))
                 return "Error: El ID de Tenant es requerido.";

@@ -21,7 +21,6 @@ using System.Reflection.Metadata;
 using Microsoft.AspNetCore.Server.Kestrel.Https;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization.Metadata;
-using JsonSerializer = System.Text.Json;
 
 
 namespace AngelSQLServer

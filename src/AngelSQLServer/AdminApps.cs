@@ -143,7 +143,7 @@ public partial class AdminApps(AppConfig appConfig, ConcurrentDictionary<string,
 
         if (!string.IsNullOrEmpty(appFilter))
         {
-            var xApps = Apps.Where(a => a.Key.Contains(appFilter, StringComparison.OrdinalIgnoreCase))
+            var filteredApps = Apps.Where(a => a.Key.Contains(appFilter, StringComparison.OrdinalIgnoreCase))
                 .Select(a => new
                 {
                     AppId = a.Key,
@@ -153,11 +153,11 @@ public partial class AdminApps(AppConfig appConfig, ConcurrentDictionary<string,
                     AppDirectory = a.Value.App_directory,
                     Last_error = a.Value.Last_error
                 }).ToArray();
-            return Newtonsoft.Json.JsonConvert.SerializeObject(xApps, Newtonsoft.Json.Formatting.Indented);
+            return Newtonsoft.Json.JsonConvert.SerializeObject(filteredApps, Newtonsoft.Json.Formatting.Indented);
         }
 
 
-        var Xapps = Apps.Select(a => new
+        var allApps = Apps.Select(a => new
         {
             AppId = a.Key,
             IsRunning = a.Value.IsRunning,
@@ -167,7 +167,7 @@ public partial class AdminApps(AppConfig appConfig, ConcurrentDictionary<string,
             Last_error = a.Value.Last_error
         }).ToArray();
 
-        return Newtonsoft.Json.JsonConvert.SerializeObject(Xapps, Newtonsoft.Json.Formatting.Indented);
+        return Newtonsoft.Json.JsonConvert.SerializeObject(allApps, Newtonsoft.Json.Formatting.Indented);
     }
 
     public string RemoveApp(string appId, string token)
@@ -268,8 +268,6 @@ public partial class AdminApps(AppConfig appConfig, ConcurrentDictionary<string,
 
         string path = app_directory + "/config/CreateApp.csx";
 
-        string code = server_db.Prompt("SCRIPT FILE " + path + " MESSAGE " + Newtonsoft.Json.JsonConvert.SerializeObject(Msg));
-
-        return code;
+        return server_db.Prompt("SCRIPT FILE " + path + " MESSAGE " + Newtonsoft.Json.JsonConvert.SerializeObject(Msg));
     }
 }

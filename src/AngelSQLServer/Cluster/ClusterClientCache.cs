@@ -102,7 +102,7 @@ public static class ClusterClientCache
                 _lastSyncTimestamp = maxTs;
                 // Raised only after the cache and timestamp are updated, so reconcile sees the new
                 // client set.
-                Cluster.ClusterHostedService.TriggerReconcile();
+                ClusterHostedService.TriggerReconcile();
             }
             catch (Exception ex)
             {
@@ -373,8 +373,7 @@ public static class ClusterClientCache
         // 0.
         if (Guid.TryParse(tenantStr, out var tGuid) && Guid.TryParse(id, out var cGuid))
         {
-            long ts = 0;
-            long.TryParse(tsStr, out ts);
+            long.TryParse(tsStr, out long ts);
             return new CachedClusterClientInfo
             {
                 Id = id,
@@ -427,8 +426,7 @@ public static class ClusterClientCache
 
         if (Guid.TryParse(tenantStr, out var tGuid) && Guid.TryParse(clientIdStr, out var cGuid))
         {
-            long ts = 0;
-            long.TryParse(tsStr, out ts);
+            long.TryParse(tsStr, out long ts);
             return new CachedClusterClientInfo
             {
                 Id = id,

@@ -509,48 +509,42 @@ public sealed class ClusterHostedService : BackgroundService
         agent.Register(RemoteAction.SyncRemoteDb, async (payload, ct) =>
         {
             string json = PayloadCodec.Utf8(payload);
-            var resBytes = await ForwardPostToUrlAsync(agentName, getBaseUrl(), "/AngelPOST", json, ct);
-            return resBytes;
+            return await ForwardPostToUrlAsync(agentName, getBaseUrl(), "/AngelPOST", json, ct);
         });
 
         // Consultar base de datos remota (POST /AsyncPOST)
         agent.Register(RemoteAction.QueryRemoteDb, async (payload, ct) =>
         {
             string json = PayloadCodec.Utf8(payload);
-            var resBytes = await ForwardPostToUrlAsync(agentName, getBaseUrl(), "/AsyncPOST", json, ct);
-            return resBytes;
+            return await ForwardPostToUrlAsync(agentName, getBaseUrl(), "/AsyncPOST", json, ct);
         });
 
         // Consultar API remota (GET /AngelAPI)
         agent.Register(RemoteAction.QueryRemoteApi, async (payload, ct) =>
         {
             string queryStr = PayloadCodec.Utf8(payload);
-            var resBytes = await ForwardGetToUrlAsync(getBaseUrl(), queryStr, ct);
-            return resBytes;
+            return await ForwardGetToUrlAsync(getBaseUrl(), queryStr, ct);
         });
 
         // Legacy /AngelSQL
         agent.Register(RemoteAction.LegacyQueryRemoteApi, async (payload, ct) =>
         {
             string json = PayloadCodec.Utf8(payload);
-            var resBytes = await ForwardPostToUrlAsync(agentName, getBaseUrl(), "/AngelSQL", json, ct);
-            return resBytes;
+            return await ForwardPostToUrlAsync(agentName, getBaseUrl(), "/AngelSQL", json, ct);
         });
 
         // Subir archivos remotos (POST /AngelUpload)
         agent.Register(RemoteAction.AngelUpload, async (payload, ct) =>
         {
             string json = PayloadCodec.Utf8(payload);
-            var resBytes = await ForwardUploadToUrlAsync(agentName, getBaseUrl(), json, ct);
-            return resBytes;
+            return await ForwardUploadToUrlAsync(agentName, getBaseUrl(), json, ct);
         });
 
         // Túnel proxy HTTP universal
         agent.Register(RemoteAction.HttpProxyRequest, async (payload, ct) =>
         {
             string json = PayloadCodec.Utf8(payload);
-            var resBytes = await ForwardHttpProxyToUrlAsync(agentName, getBaseUrl(), json, ct);
-            return resBytes;
+            return await ForwardHttpProxyToUrlAsync(agentName, getBaseUrl(), json, ct);
         });
     }
 
@@ -591,23 +585,22 @@ public sealed class ClusterHostedService : BackgroundService
             // Each candidate path is tried in turn. A 404 moves on to the next one. Any other
             // status, or the last candidate's response whatever its status, is returned as-is.
             var candidatePaths = BuildHttpProxyCandidatePaths(agentName, path);
-            string botResponse = "";
+            string responseBody = "";
 
             for (int i = 0; i < candidatePaths.Count; i++)
             {
                 string url = baseUrl.TrimEnd('/') + candidatePaths[i];
                 using var content = new StringContent(json, Encoding.UTF8, "application/json");
                 using var res = await _localHttpClient.PostAsync(url, content, ct);
-                string responseBody = await res.Content.ReadAsStringAsync(ct);
-                botResponse = responseBody;
+                responseBody = await res.Content.ReadAsStringAsync(ct);
 
                 if (res.StatusCode != HttpStatusCode.NotFound || i == candidatePaths.Count - 1)
                 {
-                    return PayloadCodec.Utf8(botResponse);
+                    return PayloadCodec.Utf8(responseBody);
                 }
             }
 
-            return PayloadCodec.Utf8(botResponse);
+            return PayloadCodec.Utf8(responseBody);
         }
         catch (Exception ex)
         {
@@ -649,7 +642,7 @@ public sealed class ClusterHostedService : BackgroundService
             }
 
             var candidatePaths = BuildHttpProxyCandidatePaths(agentName, "/AngelUpload");
-            string botResponse = "";
+            string responseBody = "";
 
             for (int i = 0; i < candidatePaths.Count; i++)
             {
@@ -673,16 +666,15 @@ public sealed class ClusterHostedService : BackgroundService
                 }
 
                 using var res = await _localHttpClient.PostAsync(url, form, ct);
-                string responseBody = await res.Content.ReadAsStringAsync(ct);
-                botResponse = responseBody;
+                responseBody = await res.Content.ReadAsStringAsync(ct);
 
                 if (res.StatusCode != HttpStatusCode.NotFound || i == candidatePaths.Count - 1)
                 {
-                    return PayloadCodec.Utf8(botResponse);
+                    return PayloadCodec.Utf8(responseBody);
                 }
             }
 
-            return PayloadCodec.Utf8(botResponse);
+            return PayloadCodec.Utf8(responseBody);
         }
         catch (Exception ex)
         {
@@ -701,7 +693,7 @@ public sealed class ClusterHostedService : BackgroundService
             {
                 var bad = new AngelRemote.Protocol.ClusterHttpProxyResponse
                 {
-                    StatusCode = 400,
+                    StatusCode = StatusCodes.Status400BadRequest,
                     ContentType = "text/plain; charset=utf-8",
                     BodyBase64 = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("Error: Solicitud de proxy HTTP inválida."))
                 };
@@ -738,14 +730,13 @@ public sealed class ClusterHostedService : BackgroundService
                 response.Headers["Location"] = res.Headers.Location.ToString();
             }
 
-            string out_json = System.Text.Json.JsonSerializer.Serialize(response);
-            return PayloadCodec.Utf8(out_json);
+            return PayloadCodec.Utf8(System.Text.Json.JsonSerializer.Serialize(response));
         }
         catch (Exception ex)
         {
             var err = new AngelRemote.Protocol.ClusterHttpProxyResponse
             {
-                StatusCode = 502,
+                StatusCode = StatusCodes.Status502BadGateway,
                 ContentType = "text/plain; charset=utf-8",
                 BodyBase64 = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes($"Error: Fallo al reenviar solicitud web al cliente local ({baseUrl}): {ex.Message}"))
             };

@@ -26,9 +26,8 @@ namespace AngelSQLServer.Hosting
                 parameters.Add("request_timeout", "10");
             }
 
-            int requestTimeout = 10;
             // TryParse writes 0 on failure, so a non-numeric value is set back to 10.
-            if (!int.TryParse(parameters["request_timeout"], out requestTimeout)) requestTimeout = 10;
+            if (!int.TryParse(parameters["request_timeout"], out int requestTimeout)) requestTimeout = 10;
 
             webHost.ConfigureKestrel(options =>
             {

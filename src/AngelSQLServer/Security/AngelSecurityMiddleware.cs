@@ -10,7 +10,7 @@ namespace AngelSQLServer.Security
             {
                 if (context.Request.Path.StartsWithSegments("/swagger"))
                 {
-                    context.Response.StatusCode = 404;
+                    context.Response.StatusCode = StatusCodes.Status404NotFound;
                     context.Response.Redirect("/");
                     return;
                 }
@@ -27,14 +27,14 @@ namespace AngelSQLServer.Security
                     var ip = context.Connection.RemoteIpAddress;
                     var ipText = ip?.ToString()?.Replace("'", "''");
 
-                    if (parameters.TryGetValue("use_white_list", out var ws) && ws == "true")
+                    if (parameters.TryGetValue("use_white_list", out var useWhiteList) && useWhiteList == "true")
                     {
                         var risultato = serverDb.Prompt($"SELECT id FROM whitelist WHERE id = '{ipText}'");
 
                         if (risultato.StartsWith("Error:"))
                         {
                             Console.WriteLine(risultato);
-                            context.Response.StatusCode = 403;
+                            context.Response.StatusCode = StatusCodes.Status403Forbidden;
                             await context.Response.WriteAsync("Ip not allowed");
                             return;
                         }
@@ -45,12 +45,12 @@ namespace AngelSQLServer.Security
                             return;
                         }
 
-                        context.Response.StatusCode = 403;
+                        context.Response.StatusCode = StatusCodes.Status403Forbidden;
                         await context.Response.WriteAsync("Ip not allowed");
                         return;
                     }
 
-                    if (parameters.TryGetValue("use_black_list", out var ws2) && ws2 == "true")
+                    if (parameters.TryGetValue("use_black_list", out var useBlackList) && useBlackList == "true")
                     {
                         var risultato = serverDb.Prompt($"SELECT id FROM blacklist WHERE id = '{ipText}'");
 
@@ -63,7 +63,7 @@ namespace AngelSQLServer.Security
 
                         if (risultato != "[]")
                         {
-                            context.Response.StatusCode = 403;
+                            context.Response.StatusCode = StatusCodes.Status403Forbidden;
                             await context.Response.WriteAsync("Ip not allowed");
                             return;
                         }
