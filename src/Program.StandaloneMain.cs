@@ -314,16 +314,16 @@ public partial class Program
                                             try {
                                                 ConcurrentDictionary<string, AngelApp> _grid_apps = new ConcurrentDictionary<string, AngelApp>();
                                                 Monitor.ShowLine("grid_apps:" + appsconfig.Apps.Count, ConsoleColor.DarkYellow);
-                                                foreach (GridApps file in appsconfig.Apps)
+                                                foreach (GridApps gridEntry in appsconfig.Apps)
                                                 {
-                                                    AngelDB.Monitor.ShowLine("grid_apps:" + file.Port + "." + file.App + "." + file.Status + " _status:" + file._status + " _volume:" + file._volume, ConsoleColor.DarkCyan);
-                                                    string fileApp = file.App;
+                                                    AngelDB.Monitor.ShowLine("grid_apps:" + gridEntry.Port + "." + gridEntry.App + "." + gridEntry.Status + " _status:" + gridEntry._status + " _volume:" + gridEntry._volume, ConsoleColor.DarkCyan);
+                                                    string fileApp = gridEntry.App;
                                                     var gridPromts = new Promts()
                                                     {
                                                         Name = fileApp,
-                                                        DEBUG_MODE= file._volume,
+                                                        DEBUG_MODE= gridEntry._volume,
                                                         Database = fileApp,
-                                                        Port = file.Port,
+                                                        Port = gridEntry.Port,
                                                         User = "admin",
                                                         Serverprod = true,
                                                         Password = Guid.NewGuid().ToString("N"),
@@ -354,7 +354,7 @@ public partial class Program
                                                             {
                                                                 Connection = connections,
                                                                 Server = AngelApp.Create(fileApp, new IPEndPoint(IPAddress.Any, gridPromts.ServerProdPort), gridPromts, gridPromts.ServerProd, connections),
-                                                                Puerto = file.Port,
+                                                                Puerto = gridEntry.Port,
                                                                 ProxyUrl = gridPromts.ServerProd,
                                                                 Watcher = new WatcherService(gridPromts, connections),
                                                                 Metrics = new Metrics()

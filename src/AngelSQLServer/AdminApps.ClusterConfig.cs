@@ -24,17 +24,17 @@ namespace AngelSQLServer
             if (File.Exists(scriptPath))
                 _db.Prompt($"SCRIPT FILE {scriptPath}");
 
-            string cs = _db.Prompt("SELECT * FROM cluster_settings WHERE id = 'main'");
-            string ct = _db.Prompt("SELECT * FROM cluster_tenants");
-            string ck = _db.Prompt("SELECT * FROM cluster_clients");
-            string ca = _db.Prompt("SELECT * FROM cluster_app_clients");
+            string settingsJson = _db.Prompt("SELECT * FROM cluster_settings WHERE id = 'main'");
+            string tenantsJson = _db.Prompt("SELECT * FROM cluster_tenants");
+            string clientsJson = _db.Prompt("SELECT * FROM cluster_clients");
+            string appClientsJson = _db.Prompt("SELECT * FROM cluster_app_clients");
 
             // An empty, "[]" or "Error:" reply gives null settings, while the three lists below
             // fall back to empty lists so the output always holds arrays.
-            var setObj = !string.IsNullOrWhiteSpace(cs) && !cs.StartsWith("Error:") && cs != "[]" ? JsonConvert.DeserializeObject<dynamic>(cs) : null;
-            var tenantsObj = !string.IsNullOrWhiteSpace(ct) && !ct.StartsWith("Error:") && ct != "[]" ? JsonConvert.DeserializeObject<dynamic>(ct) : new System.Collections.Generic.List<object>();
-            var clientsObj = !string.IsNullOrWhiteSpace(ck) && !ck.StartsWith("Error:") && ck != "[]" ? JsonConvert.DeserializeObject<dynamic>(ck) : new System.Collections.Generic.List<object>();
-            var appClientsObj = !string.IsNullOrWhiteSpace(ca) && !ca.StartsWith("Error:") && ca != "[]" ? JsonConvert.DeserializeObject<dynamic>(ca) : new System.Collections.Generic.List<object>();
+            var setObj = !string.IsNullOrWhiteSpace(settingsJson) && !settingsJson.StartsWith("Error:") && settingsJson != "[]" ? JsonConvert.DeserializeObject<dynamic>(settingsJson) : null;
+            var tenantsObj = !string.IsNullOrWhiteSpace(tenantsJson) && !tenantsJson.StartsWith("Error:") && tenantsJson != "[]" ? JsonConvert.DeserializeObject<dynamic>(tenantsJson) : new System.Collections.Generic.List<object>();
+            var clientsObj = !string.IsNullOrWhiteSpace(clientsJson) && !clientsJson.StartsWith("Error:") && clientsJson != "[]" ? JsonConvert.DeserializeObject<dynamic>(clientsJson) : new System.Collections.Generic.List<object>();
+            var appClientsObj = !string.IsNullOrWhiteSpace(appClientsJson) && !appClientsJson.StartsWith("Error:") && appClientsJson != "[]" ? JsonConvert.DeserializeObject<dynamic>(appClientsJson) : new System.Collections.Generic.List<object>();
 
             string certInfo = "";
             try
